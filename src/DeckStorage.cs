@@ -16,6 +16,12 @@ namespace MelraVex
         public bool IsValid => !string.IsNullOrEmpty(name) && cardIds.Count == 50 && keepIds.Count == 3;
     }
 
+    [Serializable]
+    public class DeckCollection
+    {
+        public List<DeckData> decks = new List<DeckData>();
+    }
+
     public static class DeckStorage
     {
         const string PrefsKey = "KeepsDeckCollection";

@@ -231,7 +231,7 @@ namespace MelraVex.UI
                 // The card's primary colour and type must be keys in the ColorUtil tables, or the
                 // lookup throws.
                 Color c = ColorUtil.CardColors[card.primaryColor];
-                string stats = card.cardType == CardType.Creature ? $" [{card.attack}/{card.defense}]" : "";
+                string stats = card.cardType == CardType.Army ? $" [{card.attack}/{card.defense}]" : "";
                 string typeName = ColorUtil.TypeNames[card.cardType];
 
                 // Entries whose resurrect is already used get a marker and never get a Resurrect
@@ -256,9 +256,9 @@ namespace MelraVex.UI
                     11, ColorUtil.TextLight, TextAnchor.MiddleLeft, FontStyle.Normal);
                 CardRenderer.AddLayoutElement(infoObj, -1, -1).flexibleWidth = 1;
 
-                // Resurrect button (only for own creatures during build)
+                // Resurrect button (only for own armies during build)
                 if (gm != null && playerNum == gm.currentPlayer && gm.phase == GamePhase.Build &&
-                    card.cardType == CardType.Creature && !entry.resurrectUsed)
+                    card.cardType == CardType.Army && !entry.resurrectUsed)
                 {
                     bool hasResurrect = false;
                     foreach (var kw in card.keywords)
