@@ -2187,6 +2187,7 @@ namespace MelraVex
 
             var army = player.lanes[lane][armyIndex];
             if (army.isExhausted) return "Army is exhausted.";
+            if (!CombatSystem.CanAttack(army)) return "Walls cannot attack.";
 
             foreach (var a in pendingAttackers)
             {
@@ -2238,6 +2239,8 @@ namespace MelraVex
             // A blocker may only face an attacker from its own lane. A later declaration on the
             // same attacker replaces the earlier blocker.
             if (attacker.lane != lane) return "Blocker must be in the same lane.";
+            if (blocker.cannotBeBlockedThisTurn) return "Blocker cannot block this turn.";
+            if (!CombatSystem.CanBlock(attacker.army, blocker)) return "Only Flying or Reach can block a flying army.";
 
             attacker.blocker = blocker;
             attacker.blockedBy = blocker.data.name;
@@ -2270,6 +2273,7 @@ namespace MelraVex
 
             var attackerArmy = player.lanes[lane][armyIndex];
             if (attackerArmy.isExhausted) return "Army is exhausted.";
+            if (!CombatSystem.CanAttack(attackerArmy)) return "Walls cannot attack.";
 
             var targetArmy = opp.lanes[lane][targetArmyIndex];
             // Direct army attacks may only target exhausted enemy armies in the same lane.

@@ -45,7 +45,7 @@ namespace MelraVex
 
         public static bool IsEffectivelyDead(CardInstance army, PlayerState owner, PlayerState opponent)
         {
-            return EffectiveDefense(army, owner, opponent) <= 0;
+            return EffectiveDefense(army, owner, opponent) <= 0 && !army.cannotDieThisTurn;
         }
 
         // Safe Zone: defender's Keeps take 1 less damage from combat

@@ -132,7 +132,7 @@ namespace MelraVex
                     // The shortfall costs two gold per missing mana. For example, needing 3 red
                     // with 1 red in the pool takes (3-1)*2 = 4 gold, and the red is used up.
                     int needed = (required - available) * 2;
-                    if (tempPool.ContainsKey(CardColor.Gold) && tempPool[CardColor.Gold] >= needed)
+                    if (color != CardColor.Gold && tempPool.ContainsKey(CardColor.Gold) && tempPool[CardColor.Gold] >= needed)
                     {
                         tempPool[color] = 0;
                         tempPool[CardColor.Gold] -= needed;
@@ -285,7 +285,7 @@ namespace MelraVex
                 {
                     int available = simPool.ContainsKey(color) ? simPool[color] : 0;
                     int needed = (required - available) * 2;
-                    if (simPool.ContainsKey(CardColor.Gold) && simPool[CardColor.Gold] >= needed)
+                    if (color != CardColor.Gold && simPool.ContainsKey(CardColor.Gold) && simPool[CardColor.Gold] >= needed)
                     {
                         simPool[color] = 0;
                         simPool[CardColor.Gold] -= needed;

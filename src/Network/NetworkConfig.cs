@@ -5,8 +5,8 @@ namespace MelraVex.Network
     /// </summary>
     public static class NetworkConfig
     {
-        public const string BaseUrl = "https://game-server.example";
-        public const string WsUrl = "wss://game-server.example";
+        public static string BaseUrl => System.Environment.GetEnvironmentVariable("GAME_SERVER_URL") ?? "https://game-server.example";
+        public static string WsUrl => System.Environment.GetEnvironmentVariable("GAME_SERVER_WS_URL") ?? "wss://game-server.example";
 
         public const string LoginEndpoint = "/accounts/api/login/";
         public const string RegisterEndpoint = "/accounts/api/register/";

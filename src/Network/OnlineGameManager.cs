@@ -107,11 +107,10 @@ namespace MelraVex.Network
                             if (_previousState != null)
                             {
                                 var events = StateDiffer.Diff(_previousState, _currentState, MyPlayerNum);
-                                var gm = GameManager.Instance;
-                                // The AnimationManager is looked up on GameManager's object. If it
-                                // is absent, the diff events are dropped, but the state is still
+                                // The AnimationManager is the one the board creates. If it is
+                                // absent, the diff events are dropped, but the state is still
                                 // replaced.
-                                var am = gm?.GetComponent<Animation.AnimationManager>();
+                                var am = Animation.AnimationManager.Instance;
                                 if (am != null)
                                 {
                                     foreach (var evt in events)

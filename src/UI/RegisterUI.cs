@@ -121,7 +121,7 @@ namespace MelraVex.UI
                 -1, 20);
         }
 
-        private InputField CreateInputField(Transform parent, string name, string placeholder, bool isPassword = false)
+        internal static InputField CreateInputField(Transform parent, string name, string placeholder, bool isPassword = false)
         {
             GameObject fieldBg = CardRenderer.CreatePanel(parent, name, new Vector2(0, 40));
             fieldBg.GetComponent<Image>().color = new Color(0.06f, 0.05f, 0.03f);
@@ -160,7 +160,7 @@ namespace MelraVex.UI
             return inputField;
         }
 
-        private Button CreateStyledButton(Transform parent, string label, Color bgColor, UnityEngine.Events.UnityAction onClick)
+        internal static Button CreateStyledButton(Transform parent, string label, Color bgColor, UnityEngine.Events.UnityAction onClick)
         {
             GameObject btn = CardRenderer.CreatePanel(parent, $"Btn_{label}", new Vector2(0, 48));
             btn.GetComponent<Image>().color = bgColor;
@@ -178,7 +178,7 @@ namespace MelraVex.UI
             return buttonRef;
         }
 
-        private void AddSpacer(Transform parent, float height)
+        internal static void AddSpacer(Transform parent, float height)
         {
             GameObject spacer = new GameObject("Spacer", typeof(RectTransform));
             spacer.transform.SetParent(parent, false);

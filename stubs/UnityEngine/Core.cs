@@ -143,6 +143,8 @@ namespace UnityEngine
                 }
                 return transform;
             }
+            // As in Unity, a Canvas needs a RectTransform and gets one.
+            if (type == typeof(Canvas) && !(transform is RectTransform)) AddComponent(typeof(RectTransform));
             var comp = (Component)Activator.CreateInstance(type, true);
             comp.gameObject = this;
             components.Add(comp);

@@ -108,9 +108,17 @@ namespace UnityEngine
             Application.isPlaying = false;
         }
 
+        /// <summary>Runs one command with the frame's context, as Unity runs input on its main thread.</summary>
         public static string Execute(string command)
         {
-            command = command.Trim();
+            var previous = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(context);
+            try { return Command(command.Trim()); }
+            finally { SynchronizationContext.SetSynchronizationContext(previous); }
+        }
+
+        private static string Command(string command)
+        {
             int space = command.IndexOf(' ');
             string verb = space < 0 ? command : command.Substring(0, space);
             string arg = space < 0 ? "" : command.Substring(space + 1).Trim();
@@ -178,8 +186,13 @@ namespace UnityEngine
             go.name == label || Texts(go).Any(t => t.Trim() == label) || string.Join(" ", Texts(go)) == label;
 
         private static IEnumerable<string> Texts(GameObject go) =>
-            World.Subtree(go).Where(g => g.activeInHierarchy).Select(g => g.GetComponent<Text>())
+            Own(go).Where(g => g.activeInHierarchy).Select(g => g.GetComponent<Text>())
                 .Where(t => t != null && t.enabled && !string.IsNullOrWhiteSpace(t.text)).Select(t => t.text.Trim());
+
+        /// <summary>The object and what lies inside it, less any button inside it: that one has its own label.</summary>
+        private static IEnumerable<GameObject> Own(GameObject go) =>
+            new[] { go }.Concat(go.transform.children.ToList().Where(c => c.gameObject.GetComponent<Button>() == null)
+                .SelectMany(c => Own(c.gameObject)));
 
         /// <summary>The active root canvases, top first.</summary>
         private static List<Canvas> Canvases() =>
@@ -240,7 +253,7 @@ namespace UnityEngine
             var skipUnder = new HashSet<GameObject>();
             foreach (var (go, depth, canvas) in Visible())
             {
-                if (go.transform.parent != null && skipUnder.Contains(go.transform.parent.gameObject)) { skipUnder.Add(go); continue; }
+                if (go.transform.parent != null && skipUnder.Contains(go.transform.parent.gameObject) && go.GetComponent<Button>() == null) { skipUnder.Add(go); continue; }
                 string line = null;
                 var field = go.GetComponent<InputField>();
                 var button = go.GetComponent<Button>();
