@@ -202,11 +202,11 @@ namespace MelraVex
             // OnServerStateReceived.
             onlineGame.MyPlayerNum = 0; // temp; determined after first state
             onlineGame.OnStateUpdated += OnServerStateReceived;
-            onlineGame.OnGameError += (err) => Debug.LogWarning("[Online] " + err);
+            onlineGame.OnGameError += (err) => { Debug.LogWarning("[Online] " + err); toast?.Show(err); };
             onlineGame.OnOpponentDisconnected += () =>
-                Debug.Log("[Online] Opponent disconnected.");
+                { Debug.Log("[Online] Opponent disconnected."); toast?.Show("Opponent disconnected."); };
             onlineGame.OnOpponentReconnected += () =>
-                Debug.Log("[Online] Opponent reconnected.");
+                { Debug.Log("[Online] Opponent reconnected."); toast?.Show("Opponent reconnected."); };
             onlineGame.Connect(gameId);
 
             if (GetComponent<BoardBuilder>() == null)

@@ -234,5 +234,13 @@ namespace MelraVex.Tests
             Do("click Main Menu");
             Await("opponent_disconnected");
         }
+
+        [Fact]
+        public void OpponentQuits_TheBoardSaysSo()
+        {
+            StartGame();
+            bob.Ws.Dispose();
+            Until(() => Screen().Contains("Opponent disconnected."));
+        }
     }
 }
