@@ -64,7 +64,26 @@ namespace MelraVex
         // Auto upkeep effects
         public static List<string> ExecuteAutoUpkeepEffects(PlayerState player)
         {
-            return new List<string>();
+            var log = new List<string>();
+            foreach (var keep in player.keeps)
+            {
+                // Sanctum of Steel: at the beginning of the upkeep pay 2 resources or turn face down
+                if (!keep.isActivated || keep.IsDestroyed || keep.card?.name != "Sanctum of Steel") continue;
+                var ready = player.resources.FindAll(r => !r.tapped);
+                if (ready.Count >= 2)
+                {
+                    ready[0].tapped = true;
+                    ready[1].tapped = true;
+                    log.Add("Sanctum of Steel: 2 resources paid.");
+                }
+                else
+                {
+                    keep.isActivated = false;
+                    keep.isRevealed = false;
+                    log.Add("Sanctum of Steel: 2 resources not paid, turned face down.");
+                }
+            }
+            return log;
         }
 
         // === CLICK ABILITIES ===

@@ -276,9 +276,25 @@ namespace UnityEngine
                 }
                 if (line == null) continue;
                 if (canvas != current) { current = canvas; sb.AppendLine($"== {canvas.name} =="); }
-                sb.Append(' ', Math.Min(depth, 12)).AppendLine(line);
+                sb.Append(' ', Math.Min(depth, 12)).Append(StandsOut(go) ? "> " : "").AppendLine(line);
             }
             return sb.ToString();
+        }
+
+        /// <summary>
+        /// Whether the object, or the panel it lies on, is the one of a row of three or more panels
+        /// whose colour differs from the rest, as a highlighted phase or a selected option does.
+        /// </summary>
+        private static bool StandsOut(GameObject go)
+        {
+            for (var t = go.transform; t.parent != null && t.GetComponent<Canvas>() == null; t = t.parent)
+            {
+                var own = t.GetComponent<Image>();
+                var others = t.parent.children.Where(c => c != t).Select(c => c.GetComponent<Image>()).ToList();
+                if (own != null && others.Count >= 2 && others.All(o => o != null && o.color.Equals(others[0].color)) && !own.color.Equals(others[0].color))
+                    return true;
+            }
+            return false;
         }
     }
 }

@@ -116,6 +116,22 @@ namespace MelraVex.Tests
         }
 
         [Fact]
+        public void SanctumOfSteel_PaysTwoResourcesAtUpkeep_OrTurnsFaceDown()
+        {
+            Start();
+            P1.SetKeeps(new List<CardData> { Keep("Sanctum of Steel"), null, null });
+            P2.SetKeeps(new List<CardData> { Keep("Sanctum of Steel"), null, null });
+            P1.keeps[0].isActivated = P2.keeps[0].isActivated = true;
+            Resources(P2, CardColor.Glaube, 3);
+
+            while (Gm.currentPlayer == 1) Gm.AdvancePhase();
+            Assert.Equal(2, P2.resources.FindAll(r => r.tapped).Count);
+            Assert.True(P2.keeps[0].isActivated);
+            while (Gm.currentPlayer == 2) Gm.AdvancePhase();
+            Assert.False(P1.keeps[0].isActivated);
+        }
+
+        [Fact]
         public void ConvertMana_FromHandCardMenu_OnBoard()
         {
             Start();
