@@ -1075,13 +1075,14 @@ namespace MelraVex.UI
                 Dictionary<CardColor, int> mana = gm.GetPlayer(playerNum).manaPool;
                 CardColor[] basicColors = { CardColor.Waffen, CardColor.Macht, CardColor.Laender, CardColor.Glaube, CardColor.Wissen };
 
-                // Gold → basic color
-                if (mana.GetValueOrDefault(CardColor.Gold, 0) >= 2)
+                // Gold → basic color (1 Gold with an active Marketplace, as ConvertMana charges)
+                int goldCost = gm.GetPlayer(playerNum).keeps.Exists(k => k.isActivated && !k.IsDestroyed && k.card?.name == "Marketplace") ? 1 : 2;
+                if (mana.GetValueOrDefault(CardColor.Gold, 0) >= goldCost)
                 {
                     foreach (var targetCc in basicColors)
                     {
                         CardColor cc = targetCc;
-                        actions.Add(($"2 Gold → 1 {ColorUtil.ColorNames[cc]}", () =>
+                        actions.Add(($"{goldCost} Gold → 1 {ColorUtil.ColorNames[cc]}", () =>
                         {
                             modal.Close();
                             gm.ExecuteAction("convert_mana", new Dictionary<string, object>

@@ -157,7 +157,9 @@ namespace MelraVex.Tests
             P1.manaPool[CardColor.Gold] = 1;
             Assert.Equal("Not enough Gold mana (need 2).", Gm.ConvertMana(1, CardColor.Gold, CardColor.Glaube));
             P1.keeps[2] = new KeepState(Keep("Marketplace"), 2) { isActivated = true };
-            Assert.Null(Gm.ConvertMana(1, CardColor.Gold, CardColor.Glaube));
+            Gm.NotifyChanged();
+            Do("click Card_Fanatics");
+            Do("click 1 Gold → 1 Glaube");
             Assert.Equal(1, P1.manaPool[CardColor.Glaube]);
             Assert.Equal(0, P1.manaPool[CardColor.Gold]);
         }
