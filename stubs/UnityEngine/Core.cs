@@ -220,15 +220,6 @@ namespace UnityEngine
             return current;
         }
 
-        public void SetSiblingIndex(int index)
-        {
-            if (parent == null) return;
-            parent.children.Remove(this);
-            parent.children.Insert(Math.Min(index, parent.children.Count), this);
-        }
-
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
 
         internal void TakeHierarchyFrom(Transform old)

@@ -114,17 +114,13 @@ namespace UnityEngine
     {
         public const float PI = (float)Math.PI;
         public static float Clamp01(float v) => v < 0 ? 0 : v > 1 ? 1 : v;
-        public static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
         public static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
         public static float MoveTowards(float current, float target, float maxDelta) =>
             Math.Abs(target - current) <= maxDelta ? target : current + Math.Sign(target - current) * maxDelta;
         public static float Max(float a, float b) => Math.Max(a, b);
-        public static float Min(float a, float b) => Math.Min(a, b);
-        public static float Abs(float v) => Math.Abs(v);
         public static float Sin(float v) => (float)Math.Sin(v);
         public static float Cos(float v) => (float)Math.Cos(v);
-        public static float Sqrt(float v) => (float)Math.Sqrt(v);
         public static bool Approximately(float a, float b) => Math.Abs(b - a) < Math.Max(1E-06f * Math.Max(Math.Abs(a), Math.Abs(b)), float.Epsilon * 8);
     }
 
@@ -151,7 +147,7 @@ namespace UnityEngine
         internal static void LogException(Exception e) => Console.Error.WriteLine("Exception: " + e);
     }
 
-    public enum KeyCode { None = 0, Return = 13, Escape = 27, Space = 32 }
+    public enum KeyCode { None = 0, Escape = 27 }
 
     public static class Input
     {

@@ -167,8 +167,6 @@ namespace UnityEngine.UI
     {
         public float preferredWidth { get; set; } = -1;
         public float preferredHeight { get; set; } = -1;
-        public float minWidth { get; set; } = -1;
-        public float minHeight { get; set; } = -1;
         public float flexibleWidth { get; set; } = -1;
         public float flexibleHeight { get; set; } = -1;
         public bool ignoreLayout { get; set; }
