@@ -245,45 +245,73 @@ namespace UnityEngine
             return true;
         }
 
-        /// <summary>What a player sees: texts, [Input: text] fields and &lt;label&gt; buttons, one a line.</summary>
+        /// <summary>
+        /// What a player sees: texts, [Input: text] fields and &lt;label&gt; buttons, one a line; a
+        /// short horizontal row on one line.
+        /// </summary>
         public static string Screen()
         {
             var sb = new StringBuilder();
+            var visible = Visible();
+            var shown = new HashSet<GameObject>(visible.Select(v => v.go));
             Canvas current = null;
-            var skipUnder = new HashSet<GameObject>();
-            foreach (var (go, depth, canvas) in Visible())
+            foreach (var (go, depth, canvas) in visible)
             {
-                if (go.transform.parent != null && skipUnder.Contains(go.transform.parent.gameObject) && go.GetComponent<Button>() == null) { skipUnder.Add(go); continue; }
-                string line = null;
-                var field = go.GetComponent<InputField>();
-                var button = go.GetComponent<Button>();
-                if (field != null && field.enabled)
+                if (go.transform.parent != null && shown.Contains(go.transform.parent.gameObject)) continue;
+                foreach (var (line, indent) in Render(go, depth, shown, false))
                 {
-                    string shown = field.contentType == InputField.ContentType.Password ? new string(field.asteriskChar, field.text.Length) : field.text;
-                    line = $"[{go.name}: {shown}]";
-                    skipUnder.Add(go);
+                    if (canvas != current) { current = canvas; sb.AppendLine($"== {canvas.name} =="); }
+                    sb.Append(' ', Math.Min(indent, 12)).AppendLine(line);
                 }
-                else if (button != null && button.enabled)
-                {
-                    var texts = Texts(go).ToList();
-                    line = $"<{(texts.Count > 0 ? string.Join(" ", texts) : go.name)}>" + (button.interactable ? "" : " (disabled)");
-                    skipUnder.Add(go);
-                }
-                else
-                {
-                    var text = go.GetComponent<Text>();
-                    if (text != null && text.enabled && !string.IsNullOrWhiteSpace(text.text)) line = text.text.Trim().Replace("\n", " / ");
-                }
-                if (line == null) continue;
-                if (canvas != current) { current = canvas; sb.AppendLine($"== {canvas.name} =="); }
-                sb.Append(' ', Math.Min(depth, 12)).Append(StandsOut(go) ? "> " : "").AppendLine(line);
             }
             return sb.ToString();
         }
 
+        /// <summary>The lines of one object and what lies inside it; inside a button only other buttons.</summary>
+        private static List<(string, int)> Render(GameObject go, int depth, HashSet<GameObject> shown, bool buttonsOnly)
+        {
+            var lines = new List<(string, int)>();
+            var field = go.GetComponent<InputField>();
+            var button = go.GetComponent<Button>();
+            var text = go.GetComponent<Text>();
+            if (field != null && field.enabled)
+            {
+                if (!buttonsOnly) lines.Add(($"[{go.name}: {(field.contentType == InputField.ContentType.Password ? new string(field.asteriskChar, field.text.Length) : field.text)}]", depth));
+                return lines;
+            }
+            if (button != null && button.enabled)
+            {
+                var texts = Texts(go).ToList();
+                lines.Add(($"<{(texts.Count > 0 ? string.Join(" ", texts) : go.name)}>" + (button.interactable ? "" : " (disabled)"), depth));
+                buttonsOnly = true;
+            }
+            else if (!buttonsOnly && IconRow(go) is string icons)
+            {
+                lines.Add((icons, depth));
+                return lines;
+            }
+            else if (!buttonsOnly && text != null && text.enabled && !string.IsNullOrWhiteSpace(text.text))
+                lines.Add(((StandsOut(go) ? "> " : "") + text.text.Trim().Replace("\n", " / "), depth));
+            foreach (var child in go.transform.children.ToList())
+                if (shown.Contains(child.gameObject)) lines.AddRange(Render(child.gameObject, depth + 1, shown, buttonsOnly));
+            if (go.GetComponent<HorizontalLayoutGroup>() != null && lines.Count > 1 && lines.Sum(l => l.Item1.Length + 2) <= 100)
+                return new List<(string, int)> { (string.Join("  ", lines.Select(l => l.Item1)), depth) };
+            return lines;
+        }
+
+        /// <summary>A layout row of plain icons (images with no text), named one by one; faint ones are marked.</summary>
+        private static string IconRow(GameObject go)
+        {
+            if (go.GetComponent<LayoutGroup>() == null) return null;
+            var icons = go.transform.children.Select(c => c.gameObject).Where(g => g.activeSelf).ToList();
+            if (icons.Count == 0 || icons.Any(g => g.transform.childCount > 0 || g.GetComponent<Image>() == null)) return null;
+            return string.Join(" ", icons.Select(g => (g.GetComponent<Button>() != null ? $"<{g.name}>" : g.name)
+                + (g.GetComponent<Image>().color.a < 0.5f ? "(faint)" : "")));
+        }
+
         /// <summary>
         /// Whether the object, or the panel it lies on, is the one of a row of three or more panels
-        /// whose colour differs from the rest, as a highlighted phase or a selected option does.
+        /// whose colour differs from the rest, as the highlighted phase does.
         /// </summary>
         private static bool StandsOut(GameObject go)
         {
