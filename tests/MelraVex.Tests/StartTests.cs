@@ -8,12 +8,14 @@ namespace MelraVex.Tests
     public class StartTests : GameTest
     {
         [Fact]
-        public void GameStartsOnTheLoginScreen()
+        public void EscapePausesTheGameAndResumeGoesBack()
         {
-            string screen = Screen();
-            Assert.Contains("[UsernameInput: ]", screen);
-            Assert.Contains("<Login>", screen);
-            Assert.Contains("<Register>", screen);
+            Do("key Escape");
+            Assert.Contains("<Resume>", Screen());
+            Assert.DoesNotContain("<Login>", Screen());
+            Do("click Resume");
+            Assert.DoesNotContain("Pause", Screen());
+            Assert.Contains("<Login>", Screen());
         }
 
         [Fact]
