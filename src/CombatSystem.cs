@@ -50,7 +50,8 @@ namespace MelraVex
         /// whole loop, so a unit killed by an earlier attacker stays in its lane until then and is
         /// skipped later through IsDead.
         /// </summary>
-        public static List<string> ResolveCombat(List<AttackerInfo> attackers, PlayerState attackingPlayer, PlayerState defendingPlayer)
+        public static List<string> ResolveCombat(List<AttackerInfo> attackers, PlayerState attackingPlayer, PlayerState defendingPlayer,
+            Action<CardInstance, PlayerState, int> onDeath = null)
         {
             var log = new List<string>();
             var deadArmies = new List<CardInstance>();
@@ -168,8 +169,9 @@ namespace MelraVex
             }
 
             // Attackers are removed before defenders; each list holds cards of one player only.
-            foreach (var dead in deadArmies) RemoveArmy(attackingPlayer, dead);
-            foreach (var dead in deadBlockers) RemoveArmy(defendingPlayer, dead);
+            // Each dead army's death trigger runs first, in the lane it died in.
+            foreach (var dead in deadArmies) { onDeath?.Invoke(dead, attackingPlayer, dead.lane); RemoveArmy(attackingPlayer, dead); }
+            foreach (var dead in deadBlockers) { onDeath?.Invoke(dead, defendingPlayer, dead.lane); RemoveArmy(defendingPlayer, dead); }
 
             return log;
         }

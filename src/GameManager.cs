@@ -123,6 +123,9 @@ namespace MelraVex
             var lobby = GetComponent<LobbyUI>();
             if (lobby != null) Destroy(lobby);
 
+            var lobbyManager = GetComponent<LobbyManager>();
+            if (lobbyManager != null) Destroy(lobbyManager);
+
             var deckBuilder = GetComponent<DeckBuilderUI>();
             if (deckBuilder != null) Destroy(deckBuilder);
 
@@ -1007,9 +1010,8 @@ namespace MelraVex
 
         private void ExecuteDeathTrigger(CardInstance army, PlayerState owner, int lane)
         {
-            if (!army.HasKeyword("Death")) return;
-
-            string name = army.data.name;
+            // Only the Death cards' switch is for Death armies; Undertaker's Office below is for all.
+            string name = army.HasKeyword("Death") ? army.data.name : null;
 
             switch (name)
             {
@@ -2398,7 +2400,7 @@ namespace MelraVex
 
             // This call does the real combat resolution. The preview above and this result are
             // computed separately.
-            var results = CombatSystem.ResolveCombat(pendingAttackers, CurrentPlayer, OpposingPlayer);
+            var results = CombatSystem.ResolveCombat(pendingAttackers, CurrentPlayer, OpposingPlayer, ExecuteDeathTrigger);
             foreach (var r in results) AddLog(r);
 
             // The flag is set and the list cleared only after resolution, so AdvancePhase and

@@ -244,12 +244,11 @@ namespace MelraVex
         {
             if (index < 0 || index >= resources.Count) return false;
             var slot = resources[index];
-            if (!slot.tapped) return false;
+            // Takes back the one mana of the slot's color; if that mana was already spent, the
+            // slot stays tapped.
+            if (!slot.tapped || manaPool.GetValueOrDefault(slot.color) <= 0) return false;
             slot.tapped = false;
-            // Refunds one mana of the slot's color, never dropping below zero. If that mana was
-            // already spent, untapping gives nothing back.
-            if (manaPool.ContainsKey(slot.color) && manaPool[slot.color] > 0)
-                manaPool[slot.color] -= 1;
+            manaPool[slot.color] -= 1;
             return true;
         }
 

@@ -192,11 +192,13 @@ namespace MelraVex.Network
 
         public async void Disconnect()
         {
-            if (_ws != null)
+            // The field is cleared before the await, so a second call finds nothing left to do.
+            var ws = _ws;
+            _ws = null;
+            if (ws != null)
             {
-                await _ws.Disconnect();
-                _ws.Dispose();
-                _ws = null;
+                await ws.Disconnect();
+                ws.Dispose();
             }
         }
 

@@ -1132,6 +1132,23 @@ namespace MelraVex.UI
                         }
                     }
                 }
+
+                // Resource token (player 2) → 1 mana of a chosen colour, once
+                if (gm.GetPlayer(playerNum).resourceToken)
+                {
+                    foreach (var tokenCc in ColorUtil.ColorNames.Keys)
+                    {
+                        CardColor cc = tokenCc;
+                        actions.Add(($"Resource token → 1 {ColorUtil.ColorNames[cc]}", () =>
+                        {
+                            modal.Close();
+                            gm.ExecuteAction("use_resource_token", new Dictionary<string, object>
+                            {
+                                { "color", cc.ToString().ToLower() }
+                            }, () => gm.UseResourceToken(playerNum, cc));
+                        }));
+                    }
+                }
             }
 
             // With no legal move the modal still gets one button to close it.
@@ -1153,30 +1170,32 @@ namespace MelraVex.UI
             // Targeting depends on the spell's name
             string desc = card.name;
 
-            // Firestorm: target an enemy army
-            if (desc == "Firestorm")
+            // Target an enemy army (K-Strategy: an own army); Injust Judgement's target is optional
+            if (desc is "Assassination" or "Disease" or "Great Arguments" or "Embargo" or "Democratic Vote"
+                or "Injust Judgement" or "K-Strategy")
             {
+                PlayerState side = desc == "K-Strategy" ? player : opp;
                 for (int lane = 0; lane < 3; lane++)
                 {
-                    for (int ti = 0; ti < opp.lanes[lane].Count; ti++)
+                    for (int ti = 0; ti < side.lanes[lane].Count; ti++)
                     {
-                        var target = opp.lanes[lane][ti];
+                        var target = side.lanes[lane][ti];
                         int cl = lane; int ca = ti;
                         // Remaining health is defense minus damage counters, so 3 defense with 1
                         // damage shows as x/2.
                         int remHp = target.data.defense - target.damageCounters;
-                        actions.Add(($"Firestorm on {target.data.name} [{target.data.attack}/{remHp}] Lane {lane + 1}", () =>
+                        actions.Add(($"{card.name} on {target.data.name} [{target.data.attack}/{remHp}] Lane {lane + 1}", () =>
                         {
                             modal.Close();
                             TryPlaySpellWithTarget(card, handIndex, playerNum, isReaction, cl, ca);
                         }));
                     }
                 }
-                return;
+                if (desc != "Injust Judgement") return;
             }
 
-            // Lightning Strike: target an enemy army
-            if (desc == "Lightning Strike")
+            // Target an enemy army, or the enemy keep of a lane
+            if (desc is "Chop" or "Arrow" or "Coordinated Attack" or "Sabotage")
             {
                 for (int lane = 0; lane < 3; lane++)
                 {
@@ -1185,28 +1204,39 @@ namespace MelraVex.UI
                         var target = opp.lanes[lane][ti];
                         int cl = lane; int ca = ti;
                         int remHp = target.data.defense - target.damageCounters;
-                        actions.Add(($"Lightning Strike on {target.data.name} [{target.data.attack}/{remHp}] Lane {lane + 1}", () =>
+                        actions.Add(($"{card.name} on {target.data.name} [{target.data.attack}/{remHp}] Lane {lane + 1}", () =>
                         {
                             modal.Close();
                             TryPlaySpellWithTarget(card, handIndex, playerNum, isReaction, cl, ca);
                         }));
                     }
+                    // An index outside the lane's armies (-1) hits that lane's keep.
+                    KeepState k = opp.keeps[lane];
+                    int kl = lane;
+                    if (!k.IsDestroyed)
+                        actions.Add(($"{card.name} on {k.name} Lane {lane + 1}", () =>
+                        {
+                            modal.Close();
+                            TryPlaySpellWithTarget(card, handIndex, playerNum, isReaction, kl, -1);
+                        }));
                 }
                 return;
             }
 
-            // Nature's Healing: target a damaged own keep
-            if (desc == "Nature's Healing")
+            // Target an own keep: a damaged one for First Aid (optional), a standing one for Hail Mary!
+            if (desc is "First Aid" or "Hail Mary!")
             {
+                bool sacrifice = desc == "Hail Mary!";
                 for (int lane = 0; lane < 3; lane++)
                 {
                     KeepState k = player.keeps[lane];
-                    // Only keeps that are still standing and below full health can be healed; with
-                    // none, no heal button is offered.
-                    if (!k.IsDestroyed && k.currentHealth < k.maxHealth)
+                    // Only keeps that are still standing (and, to be healed, below full health)
+                    // are offered.
+                    if (!k.IsDestroyed && (sacrifice || k.currentHealth < k.maxHealth))
                     {
                         int cl = lane;
-                        actions.Add(($"{k.name} heilen ({k.currentHealth}/{k.maxHealth}) Lane {lane + 1}", () =>
+                        actions.Add((sacrifice ? $"{card.name} on {k.name} Lane {lane + 1}"
+                            : $"{k.name} heilen ({k.currentHealth}/{k.maxHealth}) Lane {lane + 1}", () =>
                         {
                             modal.Close();
                             // -1 marks an argument as not used; such values are left out of the
@@ -1215,10 +1245,10 @@ namespace MelraVex.UI
                         }));
                     }
                 }
-                return;
+                if (sacrifice) return;
             }
 
-            // Other spells need no target
+            // Other spells need no target; an optional one may be left out
             string actionName = isReaction ? "Play reaction" : "Play tactic";
             actions.Add(($"{actionName}", () =>
             {
@@ -1259,7 +1289,7 @@ namespace MelraVex.UI
             int remHp = army.data.defense - army.damageCounters;
 
             // Attack phase: declare attacker (vs Keep or enemy armies)
-            if (gm.phase == GamePhase.Attack && playerNum == gm.currentPlayer && !army.isExhausted)
+            if (gm.phase == GamePhase.Attack && playerNum == gm.currentPlayer && gm.IsMyTurn(playerNum) && !army.isExhausted)
             {
                 // Attack Keep
                 actions.Add(($"Keep auf Lane {laneIdx + 1} angreifen", () =>
@@ -1295,7 +1325,7 @@ namespace MelraVex.UI
             }
 
             // Block phase: declare blocker
-            if (gm.phase == GamePhase.Block && playerNum != gm.currentPlayer && !army.isExhausted)
+            if (gm.phase == GamePhase.Block && playerNum != gm.currentPlayer && gm.CanIBlock(playerNum) && !army.isExhausted)
             {
                 if (gm.pendingAttackers.Count > 0)
                 {

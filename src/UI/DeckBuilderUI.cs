@@ -104,8 +104,9 @@ namespace MelraVex.UI
             bodyHlg.spacing = 16;
 
             Transform cardList = CreateColumn(body.transform, "Cards", "Cards", 2);
+            // Summoned tokens ("Token" in their text) don't go into a deck.
             foreach (var card in CardDatabase.GetAllCards())
-                CreateCardRow(cardList, card);
+                if (!card.description.StartsWith("Token")) CreateCardRow(cardList, card);
 
             Transform keepList = CreateColumn(body.transform, "Keeps", "Keeps", 1);
             foreach (var keep in CardDatabase.GetAllKeeps())

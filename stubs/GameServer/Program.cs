@@ -359,6 +359,7 @@ class Server
             case "jump": return gm.JumpArmy(p, I("lane"), I("army_index"), I("target_lane"));
             case "convert_mana":
                 return gm.ConvertMana(p, C("from_color"), C("to_color"), m["from_color2"] != null ? C("from_color2") : (CardColor?)null);
+            case "use_resource_token": return gm.UseResourceToken(p, C("color"));
             default: return "Unknown action.";
         }
     }

@@ -187,7 +187,7 @@ namespace UnityEngine
 
         private static IEnumerable<string> Texts(GameObject go) =>
             Own(go).Where(g => g.activeInHierarchy).Select(g => g.GetComponent<Text>())
-                .Where(t => t != null && t.enabled && !string.IsNullOrWhiteSpace(t.text)).Select(t => t.text.Trim());
+                .Where(t => t != null && t.enabled && !string.IsNullOrWhiteSpace(t.text)).Select(t => t.text.Trim().Replace("\n", " / "));
 
         /// <summary>The object and what lies inside it, less any button inside it: that one has its own label.</summary>
         private static IEnumerable<GameObject> Own(GameObject go) =>

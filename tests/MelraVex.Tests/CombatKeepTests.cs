@@ -83,6 +83,78 @@ namespace MelraVex.Tests
         }
 
         [Fact]
+        public void ArmiesKilledInCombat_DeathTriggersAndUndertakersOffice()
+        {
+            Start();
+            P2.SetKeeps(new List<CardData> { Keep("Undertaker's Office"), null, null });
+            P2.keeps[0].isActivated = true;
+            Army(P1, "Paladin", 0);                          // 5/3 kills the Gargoyle
+            Army(P1, "Fanatics", 1);                         // 3/3 kills the Wagon
+            Army(P2, "Gargoyle", 0);                         // 2/4, no Death keyword
+            Army(P2, "Overfilled Wagon", 1);                 // 0/1, Death: two 1/1 tokens
+            Gm.NotifyChanged();
+
+            Do("click Weiter >>");
+            Do("click Army_Paladin");
+            Do("click Keep auf Lane 1 angreifen");
+            Do("click Army_Fanatics");
+            Do("click Keep auf Lane 2 angreifen");
+            Do("click Weiter >>");
+            Do("click Army_Gargoyle");
+            Do("click Paladin blocken");
+            Do("click Army_Overfilled Wagon");
+            Do("click Fanatics blocken");
+            Do("click Weiter >>");
+
+            Assert.Equal(GamePhase.Build, Gm.phase);
+            // Undertaker's Office replaces each non-token army; the Wagon also leaves its two tokens.
+            Assert.Equal(new[] { "Undead Token" }, P2.lanes[0].ConvertAll(a => a.data.name));
+            Assert.Equal(3, P2.lanes[1].FindAll(a => a.isToken).Count);
+            Assert.Equal(3, P2.lanes[1].Count);
+            Assert.Equal(2, P2.graveyard.Count);
+        }
+
+        [Fact]
+        public void ResourceToken_Player2TurnsItIntoOneManaOnce_OnBoard()
+        {
+            Start();
+            ToBuild();
+            Do("click Weiter >>");
+            Assert.Equal(2, Gm.currentPlayer);
+
+            Do($"click Card_{P2.hand[0].name}");
+            Do("click Resource token → 1 Macht");
+            Assert.Equal(1, P2.manaPool[CardColor.Macht]);
+            Assert.False(P2.resourceToken);
+            Do($"click Card_{P2.hand[0].name}");
+            Assert.DoesNotContain("Resource token", Screen());
+            Assert.Equal("No resource token available.", Gm.UseResourceToken(2, CardColor.Gold));
+        }
+
+        [Fact]
+        public void CancelAfterConvertingTappedMana_KeepsTheSpentResourcesTapped()
+        {
+            Start();
+            ToBuild();
+            P1.hand.Add(Card("Overfilled Wagon"));             // 1M
+            P1.hand.Add(Card("Paladin"));
+            P2.hand.Clear();
+            Resources(P1, CardColor.Macht, 2);
+            Gm.NotifyChanged();
+
+            Do("click Card_Overfilled Wagon");
+            Do("click Play on lane 1");
+            Do("click Res_0");
+            Do("click Res_1");
+            Do("click Card_Paladin");
+            Do("click 2 Macht → 1 Gold");
+            Do("click Cancel");
+
+            Assert.True(P1.resources.TrueForAll(r => r.tapped));
+            Assert.Equal((0, 1), (P1.manaPool[CardColor.Macht], P1.manaPool[CardColor.Gold]));
+        }
+
+        [Fact]
         public void ActivateKeep_UseAbilities_DestroyedKeepOffersNothing_OnBoard()
         {
             Start();

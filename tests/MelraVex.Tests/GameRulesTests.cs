@@ -151,7 +151,7 @@ namespace MelraVex.Tests
             Assert.Equal(new[] { "Accumulate Knowledge", "Last Man Standing" }, P1.graveyard.Select(e => e.card.name));
 
             Do("click Disease");
-            Do("click Play tactic");                               // no Macht: nothing happens
+            Do("click Disease on Soldier [1/1] Lane 1");           // no Macht: nothing happens
             int disease = P1.hand.FindIndex(c => c.name == "Disease");
             Assert.True(disease >= 0);
             Assert.Equal("Not enough mana.", Gm.PlayTactic(1, disease, 0, 0));
@@ -162,12 +162,37 @@ namespace MelraVex.Tests
         }
 
         [Fact]
+        public void TargetedSpells_OfferTheirTargets_ChopOnArmyAndKeep_KStrategyOnOwnArmy()
+        {
+            Start("Chop", "Chop", "K-Strategy");
+            Do("click Weiter >>");
+            var own = new CardInstance(Card("Soldier"), 0);
+            P1.lanes[0].Add(own);
+            var gargoyle = new CardInstance(Card("Gargoyle"), 1);
+            P2.lanes[1].Add(gargoyle);
+            Gm.NotifyChanged();
+
+            Do("click Chop");
+            Assert.DoesNotContain("Play reaction", Screen());      // a target is needed
+            Do("click Chop on Gargoyle [2/4] Lane 2");
+            Assert.Contains("<Gargoyle Flying 2/2>", Screen());
+            Do("click Chop");
+            Do($"click Chop on {P2.keeps[2].name} Lane 3");
+            Assert.Equal(13, P2.keeps[2].currentHealth);
+
+            Do("click K-Strategy");
+            Assert.DoesNotContain("Gargoyle", Screen());           // only own armies
+            Do("click K-Strategy on Soldier [1/1] Lane 1");
+            Assert.Contains("<Soldier 4/4>", Screen());
+        }
+
+        [Fact]
         public void LogAndGraveyardViews()
         {
             Start("Chop");
             P2.AddToGraveyard(Card("Pirates"));
             Do("click Chop");
-            Do("click Play reaction");
+            Do($"click Chop on {P2.keeps[0].name} Lane 1");
 
             Do("click Log");
             string screen = Screen();

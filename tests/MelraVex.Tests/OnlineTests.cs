@@ -148,6 +148,15 @@ namespace MelraVex.Tests
         }
 
         [Fact]
+        public void Lobby_LeftThroughEscapeMenu_OthersNoLongerSeeThePlayer()
+        {
+            ToLobby();
+            Do("key Escape");
+            Do("click Main Menu");
+            Await("user_left");
+        }
+
+        [Fact]
         public void Challenge_Declined_ChallengerIsTold()
         {
             ToLobby();
@@ -204,6 +213,34 @@ namespace MelraVex.Tests
             Until(() => Gm.player1.lanes[1].Count == 1 && BobState()["players"]["1"]["lanes"][1].Count() == 1);
             Assert.Equal(army.name, Gm.player1.lanes[1][0].data.name);
             Assert.Equal(army.name, (string)BobState()["players"]["1"]["lanes"][1][0]["name"]);
+        }
+
+        [Fact]
+        public void WaitingPlayer_IsOfferedNoAttackWithTheOpponentsArmy()
+        {
+            StartGame();
+            // Rounds are passed until bob holds a free army (nearly always at once); he plays it.
+            int index;
+            do
+            {
+                Do("click Weiter >>");
+                Do("click Weiter >>");
+                Until(() => Gm.currentPlayer == 2);
+                index = BobState()["players"]["2"]["hand"].ToList().FindIndex(c => (string)c["card_type"] == "army"
+                    && c["mana_cost"].Children<JProperty>().All(p => (int)p.Value == 0));
+                bob.Send(new { type = "game_action", action = "advance_phase" });
+                if (index >= 0) bob.Send(new { type = "game_action", action = "play_army", hand_index = index, lane = 0 });
+                bob.Send(new { type = "game_action", action = "advance_phase" });
+                Until(() => Gm.currentPlayer == 1);
+            } while (index < 0);
+
+            Do("click Weiter >>");
+            Do("click Weiter >>");
+            Until(() => Gm.currentPlayer == 2);
+            bob.Send(new { type = "game_action", action = "advance_phase" });
+            Until(() => Gm.phase == GamePhase.Attack);
+            Do($"click Army_{Gm.player2.lanes[0][0].data.name}");
+            Assert.DoesNotContain("angreifen", Screen());
         }
 
         [Fact]

@@ -127,6 +127,7 @@ namespace MelraVex.Tests
         {
             MainMenu();
             Do("click Deck Builder");
+            Assert.DoesNotContain("Zombie Token", Screen());       // summoned tokens are no deck cards
             BuildDeck("Mine", 49);
             Do("click Save");
             Assert.Contains("The deck needs 50 cards (49 chosen).", Screen());
