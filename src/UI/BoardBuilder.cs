@@ -1170,11 +1170,12 @@ namespace MelraVex.UI
             // Targeting depends on the spell's name
             string desc = card.name;
 
-            // Target an enemy army (K-Strategy: an own army); Injust Judgement's target is optional
+            // Target an enemy army (K-Strategy, Growth: an own army); Injust Judgement's and Growth's
+            // target is optional
             if (desc is "Assassination" or "Disease" or "Great Arguments" or "Embargo" or "Democratic Vote"
-                or "Injust Judgement" or "K-Strategy")
+                or "Injust Judgement" or "K-Strategy" or "Growth")
             {
-                PlayerState side = desc == "K-Strategy" ? player : opp;
+                PlayerState side = desc is "K-Strategy" or "Growth" ? player : opp;
                 for (int lane = 0; lane < 3; lane++)
                 {
                     for (int ti = 0; ti < side.lanes[lane].Count; ti++)
@@ -1191,7 +1192,22 @@ namespace MelraVex.UI
                         }));
                     }
                 }
-                if (desc != "Injust Judgement") return;
+                if (desc is not ("Injust Judgement" or "Growth")) return;
+            }
+
+            // Target a lane
+            if (desc is "R-Strategy" or "Call of the Wild")
+            {
+                for (int lane = 0; lane < 3; lane++)
+                {
+                    int cl = lane;
+                    actions.Add(($"{card.name} on Lane {lane + 1}", () =>
+                    {
+                        modal.Close();
+                        TryPlaySpellWithTarget(card, handIndex, playerNum, isReaction, cl, -1);
+                    }));
+                }
+                return;
             }
 
             // Target an enemy army, or the enemy keep of a lane

@@ -162,9 +162,9 @@ namespace MelraVex.Tests
         }
 
         [Fact]
-        public void TargetedSpells_OfferTheirTargets_ChopOnArmyAndKeep_KStrategyOnOwnArmy()
+        public void TargetedSpells_OfferTheirTargets_ChopOnArmyAndKeep_OwnArmyOrLane()
         {
-            Start("Chop", "Chop", "K-Strategy");
+            Start("Chop", "Chop", "K-Strategy", "Growth", "R-Strategy");
             Do("click Weiter >>");
             var own = new CardInstance(Card("Soldier"), 0);
             P1.lanes[0].Add(own);
@@ -184,6 +184,14 @@ namespace MelraVex.Tests
             Assert.DoesNotContain("Gargoyle", Screen());           // only own armies
             Do("click K-Strategy on Soldier [1/1] Lane 1");
             Assert.Contains("<Soldier 4/4>", Screen());
+
+            Do("click Growth");
+            Assert.Contains("<Play reaction>", Screen());          // the extra resource instead
+            Do("click Growth on Soldier [1/1] Lane 1");
+            Assert.Contains("<Soldier 6/6>", Screen());
+            Do("click R-Strategy");
+            Do("click R-Strategy on Lane 2");
+            Assert.Equal(3, P1.lanes[1].Count);
         }
 
         [Fact]
