@@ -37,8 +37,15 @@ namespace MelraVex
 
             string json = PlayerPrefs.GetString(PrefsKey, "");
             if (string.IsNullOrEmpty(json)) return new List<DeckData>();
-            var collection = JsonUtility.FromJson<DeckCollection>(json);
-            return collection?.decks ?? new List<DeckData>();
+            try
+            {
+                var collection = JsonUtility.FromJson<DeckCollection>(json);
+                return collection?.decks ?? new List<DeckData>();
+            }
+            catch (Exception)
+            {
+                return new List<DeckData>();
+            }
         }
 
         /// <summary>

@@ -799,15 +799,16 @@ namespace MelraVex
 
                 case "Soldier":
                     // +1/+1 counter on an ally human
+                    bool soldierCounted = false;
                     foreach (var laneList in player.lanes)
                     {
                         foreach (var army in laneList)
                         {
-                            if ((army.data.subtype ?? "").Contains("Human") && army != instance)
+                            if (!soldierCounted && (army.data.subtype ?? "").Contains("Human") && army != instance)
                             {
                                 army.AddCounters(1);
                                 AddLog($"Soldier: +1/+1 counter on {army.data.name}.");
-                                return;
+                                soldierCounted = true;
                             }
                         }
                     }
@@ -1054,15 +1055,16 @@ namespace MelraVex
 
                 case "Zealot":
                     // Heal 1 damage from your keeps and armies (simplified: heal one)
+                    bool zealotHealed = false;
                     foreach (var laneList in owner.lanes)
                     {
                         foreach (var ally in laneList)
                         {
-                            if (ally.damageCounters > 0)
+                            if (!zealotHealed && ally.damageCounters > 0)
                             {
                                 ally.damageCounters = Math.Max(0, ally.damageCounters - 1);
                                 AddLog($"Zealot death: Healed {ally.data.name} for 1.");
-                                return; // only one heal
+                                zealotHealed = true; // only one heal
                             }
                         }
                     }
@@ -1591,9 +1593,10 @@ namespace MelraVex
                         if (player.deck[d].cardType == CardType.Army)
                         {
                             var beast = player.deck[d];
-                            player.deck.RemoveAt(d);
+                            // A full lane leaves the army in the deck.
                             if (player.lanes[cotwLane].Count < 4)
                             {
+                                player.deck.RemoveAt(d);
                                 var instance = new CardInstance(beast, cotwLane) { isExhausted = true };
                                 player.lanes[cotwLane].Add(instance);
                                 ExecuteETBEffect(instance, player, cotwLane);
@@ -1848,15 +1851,16 @@ namespace MelraVex
         private void TriggerHealEffects(CardInstance healed, PlayerState owner)
         {
             // Nun: +1/+1 counter on the healed army
+            bool nunCounted = false;
             foreach (var laneList in owner.lanes)
             {
                 foreach (var army in laneList)
                 {
-                    if (army.data.name == "Nun")
+                    if (!nunCounted && army.data.name == "Nun")
                     {
                         healed.AddCounters(1);
                         AddLog($"Nun: +1/+1 counter on {healed.data.name}.");
-                        return;
+                        nunCounted = true;
                     }
                 }
             }

@@ -75,13 +75,13 @@ namespace MelraVex
 
         public void ShuffleDeck()
         {
-            // Fisher-Yates shuffle. A new Random is seeded on each call.
-            var rng = new System.Random();
+            // Fisher-Yates shuffle on the engine's one generator, so decks shuffled in the same
+            // tick still differ.
             int n = deck.Count;
             while (n > 1)
             {
                 n--;
-                int k = rng.Next(n + 1);
+                int k = UnityEngine.Random.Range(0, n + 1);
                 var temp = deck[n];
                 deck[n] = deck[k];
                 deck[k] = temp;

@@ -91,8 +91,8 @@ namespace MelraVex.Animation
             refreshRequested = true;
 
             // With nothing to animate the refresh runs immediately so the board never waits on an
-            // empty queue.
-            if (eventQueue.Count == 0 || skipAnimations)
+            // empty queue; while an animation still plays, the running pass refreshes after it.
+            if (!IsAnimating && (eventQueue.Count == 0 || skipAnimations))
             {
                 ExecuteRefresh();
                 return;

@@ -39,6 +39,7 @@ namespace MelraVex.Network
         /// </summary>
         public async void Connect()
         {
+            Disconnect();
             _ws = new WebSocketClient();
             _ws.OnMessage += HandleMessage;
             _ws.OnDisconnected += () => OnDisconnectedEvent?.Invoke();

@@ -33,6 +33,7 @@ namespace MelraVex.Network
         public async void Connect(int gameId)
         {
             GameId = gameId;
+            Disconnect();
             _ws = new WebSocketClient();
             _ws.OnMessage += HandleMessage;
 

@@ -708,9 +708,10 @@ namespace MelraVex.UI
             if (actions.Count == 0)
                 actions.Add(("OK", () => modal.Close()));
 
-            // The keep's card is shown if it is revealed, if it belongs to the current player, or
-            // in test mode; otherwise only the name and health appear.
-            if (keep.card != null && (keep.isRevealed || playerNum == gm.currentPlayer || gm.testMode))
+            // The keep's card is shown if it is revealed, if it belongs to the local player (online)
+            // or the current player (offline), or in test mode; otherwise only the name and health
+            // appear.
+            if (keep.card != null && (keep.isRevealed || playerNum == (gm.mode == GameManager.GameMode.Online ? gm.myPlayerNum : gm.currentPlayer) || gm.testMode))
             {
                 modal.ShowWithCard($"{keep.name} ({keep.currentHealth}/{keep.maxHealth}) - {status}", keep.card, actions);
             }

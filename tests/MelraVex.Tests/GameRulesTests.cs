@@ -164,7 +164,7 @@ namespace MelraVex.Tests
         [Fact]
         public void TargetedSpells_OfferTheirTargets_ChopOnArmyAndKeep_OwnArmyOrLane()
         {
-            Start("Chop", "Chop", "K-Strategy", "Growth", "R-Strategy");
+            Start("Chop", "Chop", "K-Strategy", "Growth", "R-Strategy", "Call of the Wild");
             Do("click Weiter >>");
             var own = new CardInstance(Card("Soldier"), 0);
             P1.lanes[0].Add(own);
@@ -192,6 +192,13 @@ namespace MelraVex.Tests
             Do("click R-Strategy");
             Do("click R-Strategy on Lane 2");
             Assert.Equal(3, P1.lanes[1].Count);
+
+            P1.lanes[1].Add(new CardInstance(Card("Soldier"), 1));
+            P1.manaPool[CardColor.Laender] = 4;
+            int deck = P1.deck.Count;
+            Do("click Call of the Wild");
+            Do("click Call of the Wild on Lane 2");                // full: the army stays in the deck
+            Assert.Equal((4, deck), (P1.lanes[1].Count, P1.deck.Count));
         }
 
         [Fact]

@@ -241,6 +241,9 @@ namespace MelraVex.Tests
             Until(() => Gm.phase == GamePhase.Attack);
             Do($"click Army_{Gm.player2.lanes[0][0].data.name}");
             Assert.DoesNotContain("angreifen", Screen());
+            Do("click Cancel");
+            Do("click P1KeepSlot");
+            Assert.Contains($"Hidden {Gm.player1.keeps[0].name}", Screen());   // the own keep's card
         }
 
         [Fact]

@@ -125,8 +125,10 @@ namespace MelraVex.Tests
         [Fact]
         public void DeckBuilder_LoadChangeDelete_49CardsRefused()
         {
+            PlayerPrefs.SetString("KeepsDeckCollection", "not json");   // unreadable: no saved decks
             MainMenu();
             Do("click Deck Builder");
+            Assert.Contains("No saved decks.", Screen());
             Assert.DoesNotContain("Zombie Token", Screen());       // summoned tokens are no deck cards
             BuildDeck("Mine", 49);
             Do("click Save");

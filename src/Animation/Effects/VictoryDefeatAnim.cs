@@ -20,9 +20,8 @@ namespace MelraVex.Animation.Effects
             bool isVictory = true;
 
             Color darkColor = isVictory ? new Color(0.05f, 0.03f, 0, 0.85f) : new Color(0.1f, 0, 0, 0.85f);
-            // Created with zero colour alpha, and visibility is then driven only through the
-            // CanvasGroup.
-            var darkOverlay = overlay.CreateFullScreenOverlay(new Color(darkColor.r, darkColor.g, darkColor.b, 0f));
+            // Created with the dark colour's alpha; the fade is driven through the CanvasGroup.
+            var darkOverlay = overlay.CreateFullScreenOverlay(darkColor);
             var darkCG = darkOverlay.GetComponent<CanvasGroup>();
             darkCG.alpha = 0f;
             yield return KeepsTween.Run(KeepsTween.FadeTo(darkCG, 1f, 0.5f));
