@@ -138,7 +138,7 @@ namespace MelraVex
 
         // End-of-turn flags
         public bool cannotDieThisTurn;
-        public bool cannotBeBlockedThisTurn;
+        public bool cannotBlockThisTurn;
 
         // Resurrect flag
         public bool resurrectUsed;
@@ -161,7 +161,7 @@ namespace MelraVex
             tempAttackMod = 0;
             tempDefenseMod = 0;
             cannotDieThisTurn = false;
-            cannotBeBlockedThisTurn = false;
+            cannotBlockThisTurn = false;
         }
 
         public int BaseAttack => data.attack + attackCounters + tempAttackMod;
@@ -201,7 +201,7 @@ namespace MelraVex
             tempAttackMod = 0;
             tempDefenseMod = 0;
             cannotDieThisTurn = false;
-            cannotBeBlockedThisTurn = false;
+            cannotBlockThisTurn = false;
         }
     }
 

@@ -1578,7 +1578,7 @@ namespace MelraVex
                         {
                             if (!army.HasKeyword("Flying"))
                             {
-                                army.cannotBeBlockedThisTurn = true;
+                                army.cannotBlockThisTurn = true;
                             }
                         }
                     }
@@ -2245,7 +2245,7 @@ namespace MelraVex
             // A blocker may only face an attacker from its own lane. A later declaration on the
             // same attacker replaces the earlier blocker.
             if (attacker.lane != lane) return "Blocker must be in the same lane.";
-            if (blocker.cannotBeBlockedThisTurn) return "Blocker cannot block this turn.";
+            if (blocker.cannotBlockThisTurn) return "Blocker cannot block this turn.";
             if (!CombatSystem.CanBlock(attacker.army, blocker)) return "Only Flying or Reach can block a flying army.";
 
             attacker.blocker = blocker;

@@ -324,7 +324,7 @@ namespace MelraVex.Tests
             Assert.Equal("Defender must block.", Gm.DeclareBlocker(1, 0, 0, 0));
             Assert.Equal("Blocker is exhausted.", Gm.DeclareBlocker(2, 1, 0, 0));
             Assert.Equal("Only Flying or Reach can block a flying army.", Gm.DeclareBlocker(2, 2, 0, 1));
-            soldier.cannotBeBlockedThisTurn = true;  // what Scurvy sets on non-flying enemies
+            soldier.cannotBlockThisTurn = true;  // what Scurvy sets on non-flying enemies
             Assert.Equal("Blocker cannot block this turn.", Gm.DeclareBlocker(2, 2, 0, 1));
 
             // Last Man Standing keeps a blocker alive through combat.
