@@ -637,13 +637,13 @@ namespace MelraVex
             {
                 winner = 2;
                 EmitEvent(new Animation.GameEvent { type = Animation.GameEventType.GameWon, winner = 2 });
-                AddLog($"*** Player 2 wins! (2 Keeps destroyed) ***");
+                AddLog("*** Player 2 wins! (2 Keeps destroyed) ***");
             }
             else if (player2.destroyedKeeps >= 2)
             {
                 winner = 1;
                 EmitEvent(new Animation.GameEvent { type = Animation.GameEventType.GameWon, winner = 1 });
-                AddLog($"*** Player 1 wins! (2 Keeps destroyed) ***");
+                AddLog("*** Player 1 wins! (2 Keeps destroyed) ***");
             }
         }
 
@@ -859,10 +859,10 @@ namespace MelraVex
                     {
                         if (player.graveyard[i].card.cardType == CardType.Army)
                         {
-                            var army = player.graveyard[i];
+                            var entry = player.graveyard[i];
                             player.graveyard.RemoveAt(i);
-                            player.hand.Add(army.card);
-                            AddLog($"Dodgy Dude: {army.card.name} returned to hand.");
+                            player.hand.Add(entry.card);
+                            AddLog($"Dodgy Dude: {entry.card.name} returned to hand.");
                             returned++;
                         }
                     }
@@ -1592,15 +1592,15 @@ namespace MelraVex
                     {
                         if (player.deck[d].cardType == CardType.Army)
                         {
-                            var beast = player.deck[d];
+                            var armyCard = player.deck[d];
                             // A full lane leaves the army in the deck.
                             if (player.lanes[cotwLane].Count < 4)
                             {
                                 player.deck.RemoveAt(d);
-                                var instance = new CardInstance(beast, cotwLane) { isExhausted = true };
+                                var instance = new CardInstance(armyCard, cotwLane) { isExhausted = true };
                                 player.lanes[cotwLane].Add(instance);
                                 ExecuteETBEffect(instance, player, cotwLane);
-                                AddLog($"Call of the Wild: {beast.name} summoned to Lane {cotwLane + 1}.");
+                                AddLog($"Call of the Wild: {armyCard.name} summoned to Lane {cotwLane + 1}.");
                             }
                             break;
                         }
@@ -1796,10 +1796,10 @@ namespace MelraVex
                     // resource of its card's primary color.
                     for (int i = player.graveyard.Count - 1; i >= 0 && fertCount < 2; i--)
                     {
-                        var gCard = player.graveyard[i];
+                        var entry = player.graveyard[i];
                         player.graveyard.RemoveAt(i);
-                        player.resources.Add(new ResourceSlot(gCard.card, gCard.card.primaryColor));
-                        AddLog($"Fertilize: {gCard.card.name} moved to resource area.");
+                        player.resources.Add(new ResourceSlot(entry.card, entry.card.primaryColor));
+                        AddLog($"Fertilize: {entry.card.name} moved to resource area.");
                         fertCount++;
                     }
                     break;
@@ -1868,7 +1868,7 @@ namespace MelraVex
             if (healed.data.name == "Grand Bishop of Gluttony")
             {
                 healed.AddCounters(2);
-                AddLog($"Grand Bishop of Gluttony: +2/+2 counters from healing!");
+                AddLog("Grand Bishop of Gluttony: +2/+2 counters from healing!");
             }
         }
 
@@ -2018,9 +2018,9 @@ namespace MelraVex
                     else
                     {
                         // Auto heal: 2 damage on the first damaged army
-                        foreach (var lo in player.lanes)
+                        foreach (var laneList in player.lanes)
                         {
-                            foreach (var army in lo)
+                            foreach (var army in laneList)
                             {
                                 if (army.damageCounters > 0)
                                 {
@@ -2047,8 +2047,8 @@ namespace MelraVex
                     else
                     {
                         // Auto: first friendly army
-                        foreach (var lo in player.lanes)
-                            foreach (var army in lo)
+                        foreach (var laneList in player.lanes)
+                            foreach (var army in laneList)
                             {
                                 army.AddCounters(2);
                                 AddLog($"Sanctum of Steel: +2/+2 counters on {army.data.name}.");
@@ -2095,8 +2095,8 @@ namespace MelraVex
                     {
                         // Strike with highest attack army
                         CardInstance best = null;
-                        foreach (var lo in player.lanes)
-                            foreach (var army in lo)
+                        foreach (var laneList in player.lanes)
+                            foreach (var army in laneList)
                                 if (best == null || army.BaseAttack > best.BaseAttack)
                                     best = army;
                         if (best != null)
@@ -2148,10 +2148,10 @@ namespace MelraVex
                         if (roll == 1)
                         {
                             // 1 damage to all your armies
-                            foreach (var lo in player.lanes)
-                                foreach (var army in lo)
+                            foreach (var laneList in player.lanes)
+                                foreach (var army in laneList)
                                     army.damageCounters += 1;
-                            AddLog($"Melting Pot (rolled 1): 1 damage to all your armies!");
+                            AddLog("Melting Pot (rolled 1): 1 damage to all your armies!");
                             CleanupDeadArmies(player);
                         }
                         else if (roll <= 3)
@@ -2324,7 +2324,7 @@ namespace MelraVex
             if (combatResolved) return "Combat already resolved.";
 
             // Build combat animation data BEFORE resolving
-            var combatResults = new System.Collections.Generic.List<Animation.CombatEventData>();
+            var combatResults = new List<Animation.CombatEventData>();
             foreach (var attacker in pendingAttackers)
             {
                 // Attackers that have no army or are already dead get no animation entry, so
@@ -2573,7 +2573,7 @@ namespace MelraVex
                 return $"Need 3 {ColorUtil.ColorNames[card.primaryColor]} resources (have {available}).";
 
             // Check mana cost
-            var resCost = new System.Collections.Generic.Dictionary<CardColor, int>
+            var resCost = new Dictionary<CardColor, int>
             {
                 { card.primaryColor, resurrectCost }
             };
@@ -2630,7 +2630,7 @@ namespace MelraVex
                 return "This card does not have Recuperate.";
 
             // Recuperate costs only colorless mana, so the colored cost is empty.
-            var cost = new System.Collections.Generic.Dictionary<CardColor, int>();
+            var cost = new Dictionary<CardColor, int>();
             if (!player.CanPayCost(cost, recuperateCost))
                 return $"Not enough mana (need {recuperateCost} colorless).";
 
