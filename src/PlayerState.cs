@@ -7,7 +7,7 @@ namespace MelraVex
     /// Per-player battle state: deck, hand, graveyard, resources, three lanes, three keeps and a
     /// mana pool.
     /// </summary>
-    [System.Serializable]
+    [Serializable]
     public class PlayerState
     {
         public string name;

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
@@ -61,7 +62,7 @@ namespace MelraVex.Network
         /// Keys in data are merged into the top level of the message, so a key named "type" or
         /// "action" overwrites those fields.
         /// </summary>
-        public void SendAction(string action, System.Collections.Generic.Dictionary<string, object> data = null)
+        public void SendAction(string action, Dictionary<string, object> data = null)
         {
             var msg = new JObject
             {
@@ -185,11 +186,11 @@ namespace MelraVex.Network
         /// <summary>
         /// Player entries are keyed by strings, because JSON object keys are strings.
         /// </summary>
-        public System.Collections.Generic.Dictionary<string, ServerPlayerState> players;
-        public System.Collections.Generic.List<ServerAttackerInfo> pending_attackers;
-        public System.Collections.Generic.List<object> pending_blockers;
+        public Dictionary<string, ServerPlayerState> players;
+        public List<ServerAttackerInfo> pending_attackers;
+        public List<object> pending_blockers;
         public bool combat_resolved;
-        public System.Collections.Generic.List<string> log;
+        public List<string> log;
         public int game_id;
         public bool is_test_mode;
         public string status;
@@ -197,14 +198,14 @@ namespace MelraVex.Network
 
     public class ServerPlayerState
     {
-        public System.Collections.Generic.List<ServerCardData> hand;
-        public System.Collections.Generic.List<ServerCardData> deck;
+        public List<ServerCardData> hand;
+        public List<ServerCardData> deck;
         public int deck_count;
-        public System.Collections.Generic.List<ServerCardData> graveyard;
-        public System.Collections.Generic.List<ServerResourceSlot> resources;
-        public System.Collections.Generic.List<System.Collections.Generic.List<ServerArmyInstance>> lanes;
-        public System.Collections.Generic.List<ServerKeepState> keeps;
-        public System.Collections.Generic.Dictionary<string, int> mana_pool;
+        public List<ServerCardData> graveyard;
+        public List<ServerResourceSlot> resources;
+        public List<List<ServerArmyInstance>> lanes;
+        public List<ServerKeepState> keeps;
+        public Dictionary<string, int> mana_pool;
         public bool has_played_resource;
         public int destroyed_keeps;
         public bool resource_token;
@@ -218,12 +219,12 @@ namespace MelraVex.Network
         public string description;
         public string primary_color;
         public string secondary_color;
-        public System.Collections.Generic.Dictionary<string, int> mana_cost;
+        public Dictionary<string, int> mana_cost;
         public int? attack;
         public int? defense;
         public int? keep_health;
         public string color_hex;
-        public System.Collections.Generic.List<string> keywords;
+        public List<string> keywords;
         public string art_filename;
         public bool hidden;
         public bool resurrect_used;

@@ -1732,7 +1732,7 @@ namespace MelraVex.UI
         /// </summary>
         void CapturePositionsForAnimation()
         {
-            var positionTracker = MelraVex.Animation.PositionTracker.Instance;
+            var positionTracker = PositionTracker.Instance;
             // With no tracker in the scene, no snapshot is taken.
             if (positionTracker == null) return;
 

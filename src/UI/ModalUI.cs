@@ -151,7 +151,7 @@ namespace MelraVex.UI
         /// Show modal with title and action buttons.
         /// Each action is a tuple of (label, callback).
         /// </summary>
-        public void Show(string title, List<(string label, System.Action callback)> actions)
+        public void Show(string title, List<(string label, Action callback)> actions)
         {
             titleText.text = title;
             // Rows from the previous use are removed before new ones are added, so each Show
@@ -173,7 +173,7 @@ namespace MelraVex.UI
         /// <summary>
         /// Show modal with a card preview and action buttons.
         /// </summary>
-        public void ShowWithCard(string title, CardData card, List<(string label, System.Action callback)> actions)
+        public void ShowWithCard(string title, CardData card, List<(string label, Action callback)> actions)
         {
             titleText.text = title;
             ClearButtons();
@@ -376,7 +376,7 @@ namespace MelraVex.UI
                 DestroyImmediate(buttonContainer.GetChild(i).gameObject);
         }
 
-        private void CreateButton(string label, Color bgColor, System.Action onClick)
+        private void CreateButton(string label, Color bgColor, Action onClick)
         {
             GameObject btn = CardRenderer.CreatePanel(buttonContainer, $"Btn_{label}", new Vector2(0, 36));
             Image btnImage = btn.GetComponent<Image>();
