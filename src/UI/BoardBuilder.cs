@@ -244,7 +244,7 @@ namespace MelraVex.UI
             CardRenderer.AddLayoutElement(header, -1, 12);
 
             // P2 Keep slot
-            GameObject p2KeepCont = CardRenderer.CreatePanel(lane.transform, $"P2KeepSlot", new Vector2(0, 55f));
+            GameObject p2KeepCont = CardRenderer.CreatePanel(lane.transform, "P2KeepSlot", new Vector2(0, 55f));
             p2KeepCont.GetComponent<Image>().color = new Color(0, 0, 0, 0);
             CardRenderer.AddLayoutElement(p2KeepCont, -1, 55);
             p2KeepSlots[laneIdx] = p2KeepCont.transform;
@@ -281,7 +281,7 @@ namespace MelraVex.UI
             p1ArmyContainers[laneIdx] = p1a.transform;
 
             // P1 Keep slot
-            GameObject p1KeepCont = CardRenderer.CreatePanel(lane.transform, $"P1KeepSlot", new Vector2(0, 55f));
+            GameObject p1KeepCont = CardRenderer.CreatePanel(lane.transform, "P1KeepSlot", new Vector2(0, 55f));
             p1KeepCont.GetComponent<Image>().color = new Color(0, 0, 0, 0);
             CardRenderer.AddLayoutElement(p1KeepCont, -1, 55);
             p1KeepSlots[laneIdx] = p1KeepCont.transform;
@@ -558,15 +558,12 @@ namespace MelraVex.UI
                     GameObject go = CardRenderer.CreateHandCard(card, content);
                     var btn = go.AddComponent<Button>();
                     int capturedIdx = i;
-                    int capturedPlayer = playerNum;
-                    CardData capturedCard = card;
-                    // The index, player and card are copied into locals so each button keeps its
-                    // own values; the click handler acts on this index even if the hand has
-                    // changed since.
-                    btn.onClick.AddListener(() => ShowCardActions(capturedCard, capturedIdx, capturedPlayer));
+                    // The index is copied into a local so each button keeps its own value; the
+                    // click handler acts on this index even if the hand has changed since.
+                    btn.onClick.AddListener(() => ShowCardActions(card, capturedIdx, playerNum));
 
                     // Add hover effect
-                    var hoverEffect = go.AddComponent<CardHoverEffect>();
+                    go.AddComponent<CardHoverEffect>();
                 }
             }
             Debug.Log($"[Keeps] RefreshHand P{playerNum}: {player.hand.Count} cards, hidden={hidden}, children={content.childCount}");
@@ -661,9 +658,7 @@ namespace MelraVex.UI
 
             if (btn == null) btn = keepSlot.gameObject.AddComponent<Button>();
             btn.onClick.RemoveAllListeners();
-            int cp = playerNum;
-            int cl = laneIdx;
-            btn.onClick.AddListener(() => ShowKeepActions(keep, cp, cl));
+            btn.onClick.AddListener(() => ShowKeepActions(keep, playerNum, laneIdx));
             btn.interactable = true;
         }
 
@@ -680,11 +675,10 @@ namespace MelraVex.UI
                 bool canPay = player.CanPotentiallyPay(keep.card.manaCost, keep.card.colorlessCost);
                 if (canPay)
                 {
-                    int cl = laneIdx; int cp = playerNum;
                     actions.Add(($"Activate ({costStr})", () =>
                     {
                         modal.Close();
-                        TryActivateKeep(keep.card, cp, cl);
+                        TryActivateKeep(keep.card, playerNum, laneIdx);
                     }));
                 }
             }
@@ -693,12 +687,11 @@ namespace MelraVex.UI
             if (playerNum == gm.currentPlayer && KeepEffects.CanUseClickAbility(keep, gm.phase))
             {
                 string abilityDesc = KeepEffects.GetAbilityDescription(keep);
-                int cl = laneIdx; int cp = playerNum;
                 actions.Add(($"Ability: {abilityDesc}", () =>
                 {
                     modal.Close();
-                    gm.ExecuteAction("use_keep_ability", new Dictionary<string, object> { { "lane", cl } }, () =>
-                        gm.UseKeepAbility(cp, cl));
+                    gm.ExecuteAction("use_keep_ability", new Dictionary<string, object> { { "lane", laneIdx } }, () =>
+                        gm.UseKeepAbility(playerNum, laneIdx));
                 }));
             }
 
@@ -841,13 +834,12 @@ namespace MelraVex.UI
             var pileBtn = pile.GetComponent<Button>();
             if (pileBtn == null) pileBtn = pile.gameObject.AddComponent<Button>();
             pileBtn.onClick.RemoveAllListeners();
-            int pn = playerNum;
             pileBtn.onClick.AddListener(() =>
             {
                 // The player is looked up again at click time, so the view shows the graveyard as
                 // it is then, not as it was when this pile was built.
-                PlayerState p = gm.GetPlayer(pn);
-                if (p.graveyard.Count > 0) modal.ShowGraveyard(pn, p.graveyard, gm);
+                PlayerState p = gm.GetPlayer(playerNum);
+                if (p.graveyard.Count > 0) modal.ShowGraveyard(playerNum, p.graveyard, gm);
             });
         }
 
@@ -919,22 +911,20 @@ namespace MelraVex.UI
                     if (player.lanes[i].Count < 4)
                     {
                         int cl = i;
-                        int ri = resourceIndex;
                         actions.Add(($"Recuperate to Lane {i + 1}", () =>
                         {
                             modal.Close();
-                            TryRecuperate(card, ri, playerNum, cl);
+                            TryRecuperate(card, resourceIndex, playerNum, cl);
                         }));
                     }
                 }
             }
             else if (card.cardType == CardType.Tactic)
             {
-                int ri = resourceIndex;
                 actions.Add(($"Recuperate Tactic: {card.name}", () =>
                 {
                     modal.Close();
-                    TryRecuperate(card, ri, playerNum, 0);
+                    TryRecuperate(card, resourceIndex, playerNum, 0);
                 }));
             }
 
@@ -1080,9 +1070,8 @@ namespace MelraVex.UI
                 int goldCost = gm.GetPlayer(playerNum).keeps.Exists(k => k.isActivated && !k.IsDestroyed && k.card?.name == "Marketplace") ? 1 : 2;
                 if (mana.GetValueOrDefault(CardColor.Gold, 0) >= goldCost)
                 {
-                    foreach (var targetCc in basicColors)
+                    foreach (var cc in basicColors)
                     {
-                        CardColor cc = targetCc;
                         actions.Add(($"{goldCost} Gold → 1 {ColorUtil.ColorNames[cc]}", () =>
                         {
                             modal.Close();
@@ -1095,11 +1084,10 @@ namespace MelraVex.UI
                 }
 
                 // 2 basic → 1 gold
-                foreach (var srcCc in basicColors)
+                foreach (var cc in basicColors)
                 {
-                    if (mana.GetValueOrDefault(srcCc, 0) >= 2)
+                    if (mana.GetValueOrDefault(cc, 0) >= 2)
                     {
-                        CardColor cc = srcCc;
                         actions.Add(($"2 {ColorUtil.ColorNames[cc]} → 1 Gold", () =>
                         {
                             modal.Close();
@@ -1116,19 +1104,18 @@ namespace MelraVex.UI
                 {
                     for (int b = a + 1; b < basicColors.Length; b++)
                     {
-                        CardColor ca = basicColors[a], cbb = basicColors[b];
-                        if (mana.GetValueOrDefault(ca, 0) >= 1 && mana.GetValueOrDefault(cbb, 0) >= 1)
+                        CardColor colorA = basicColors[a], colorB = basicColors[b];
+                        if (mana.GetValueOrDefault(colorA, 0) >= 1 && mana.GetValueOrDefault(colorB, 0) >= 1)
                         {
-                            CardColor capA = ca, capB = cbb;
-                            actions.Add(($"1 {ColorUtil.ColorNames[capA]} + 1 {ColorUtil.ColorNames[capB]} → 1 Gold", () =>
+                            actions.Add(($"1 {ColorUtil.ColorNames[colorA]} + 1 {ColorUtil.ColorNames[colorB]} → 1 Gold", () =>
                             {
                                 modal.Close();
                                 gm.ExecuteAction("convert_mana", new Dictionary<string, object>
                                 {
-                                    { "from_color", capA.ToString().ToLower() },
+                                    { "from_color", colorA.ToString().ToLower() },
                                     { "to_color", "gold" },
-                                    { "from_color2", capB.ToString().ToLower() }
-                                }, () => gm.ConvertMana(playerNum, capA, CardColor.Gold, capB));
+                                    { "from_color2", colorB.ToString().ToLower() }
+                                }, () => gm.ConvertMana(playerNum, colorA, CardColor.Gold, colorB));
                             }));
                         }
                     }
@@ -1137,9 +1124,8 @@ namespace MelraVex.UI
                 // Resource token (player 2) → 1 mana of a chosen colour, once
                 if (gm.GetPlayer(playerNum).resourceToken)
                 {
-                    foreach (var tokenCc in ColorUtil.ColorNames.Keys)
+                    foreach (var cc in ColorUtil.ColorNames.Keys)
                     {
-                        CardColor cc = tokenCc;
                         actions.Add(($"Resource token → 1 {ColorUtil.ColorNames[cc]}", () =>
                         {
                             modal.Close();
@@ -1155,8 +1141,8 @@ namespace MelraVex.UI
             // With no legal move the modal still gets one button to close it.
             if (actions.Count == 0) actions.Add(("OK", () => modal.Close()));
 
-            string cardType = ColorUtil.TypeNames[card.cardType];
-            modal.ShowWithCard($"{card.name} ({cardType})", card, actions);
+            string typeName = ColorUtil.TypeNames[card.cardType];
+            modal.ShowWithCard($"{card.name} ({typeName})", card, actions);
         }
 
         void AddTargetedSpellActions(List<(string, Action)> actions, CardData card, int handIndex,
@@ -1169,14 +1155,14 @@ namespace MelraVex.UI
             // Spell targeting handled via modal selection buttons below
 
             // Targeting depends on the spell's name
-            string desc = card.name;
+            string spellName = card.name;
 
             // Target an enemy army (K-Strategy, Growth: an own army); Injust Judgement's and Growth's
             // target is optional
-            if (desc is "Assassination" or "Disease" or "Great Arguments" or "Embargo" or "Democratic Vote"
+            if (spellName is "Assassination" or "Disease" or "Great Arguments" or "Embargo" or "Democratic Vote"
                 or "Injust Judgement" or "K-Strategy" or "Growth")
             {
-                PlayerState side = desc is "K-Strategy" or "Growth" ? player : opp;
+                PlayerState side = spellName is "K-Strategy" or "Growth" ? player : opp;
                 for (int lane = 0; lane < 3; lane++)
                 {
                     for (int ti = 0; ti < side.lanes[lane].Count; ti++)
@@ -1193,11 +1179,11 @@ namespace MelraVex.UI
                         }));
                     }
                 }
-                if (desc is not ("Injust Judgement" or "Growth")) return;
+                if (spellName is not ("Injust Judgement" or "Growth")) return;
             }
 
             // Target a lane
-            if (desc is "R-Strategy" or "Call of the Wild")
+            if (spellName is "R-Strategy" or "Call of the Wild")
             {
                 for (int lane = 0; lane < 3; lane++)
                 {
@@ -1212,7 +1198,7 @@ namespace MelraVex.UI
             }
 
             // Target an enemy army, or the enemy keep of a lane
-            if (desc is "Chop" or "Arrow" or "Coordinated Attack" or "Sabotage")
+            if (spellName is "Chop" or "Arrow" or "Coordinated Attack" or "Sabotage")
             {
                 for (int lane = 0; lane < 3; lane++)
                 {
@@ -1241,9 +1227,9 @@ namespace MelraVex.UI
             }
 
             // Target an own keep: a damaged one for First Aid (optional), a standing one for Hail Mary!
-            if (desc is "First Aid" or "Hail Mary!")
+            if (spellName is "First Aid" or "Hail Mary!")
             {
-                bool sacrifice = desc == "Hail Mary!";
+                bool sacrifice = spellName == "Hail Mary!";
                 for (int lane = 0; lane < 3; lane++)
                 {
                     KeepState k = player.keeps[lane];
@@ -1267,7 +1253,7 @@ namespace MelraVex.UI
 
             // Other spells need no target; an optional one may be left out
             string actionName = isReaction ? "Play reaction" : "Play tactic";
-            actions.Add(($"{actionName}", () =>
+            actions.Add((actionName, () =>
             {
                 modal.Close();
                 TryPlaySpellWithTarget(card, handIndex, playerNum, isReaction, -1, -1);
@@ -1326,16 +1312,16 @@ namespace MelraVex.UI
                     var enemy = opp.lanes[laneIdx][enemyIdx];
                     if (enemy.isExhausted) // Can only attack exhausted armies
                     {
-                        int capturedTi = enemyIdx;
-                    int remEnemyHp = enemy.data.defense - enemy.damageCounters;
-                    actions.Add(($"{enemy.data.name} [{enemy.data.attack}/{remEnemyHp}] angreifen", () =>
+                        int capturedEnemyIdx = enemyIdx;
+                        int remEnemyHp = enemy.data.defense - enemy.damageCounters;
+                        actions.Add(($"{enemy.data.name} [{enemy.data.attack}/{remEnemyHp}] angreifen", () =>
                         {
                             modal.Close();
                             gm.ExecuteAction("declare_attacker", new Dictionary<string, object>
                             {
                                 { "lane", laneIdx }, { "army_index", armyIdx },
-                                { "target_type", "army" }, { "target_index", capturedTi }
-                            }, () => gm.DeclareArmyAttacker(playerNum, laneIdx, armyIdx, capturedTi));
+                                { "target_type", "army" }, { "target_index", capturedEnemyIdx }
+                            }, () => gm.DeclareArmyAttacker(playerNum, laneIdx, armyIdx, capturedEnemyIdx));
                         }));
                     }
                 }
