@@ -245,7 +245,7 @@ namespace MelraVex.UI
 
             // P2 Keep slot
             GameObject p2KeepCont = CardRenderer.CreatePanel(lane.transform, "P2KeepSlot", new Vector2(0, 55f));
-            p2KeepCont.GetComponent<Image>().color = new Color(0, 0, 0, 0);
+            p2KeepCont.GetComponent<Image>().color = Color.clear;
             CardRenderer.AddLayoutElement(p2KeepCont, -1, 55);
             p2KeepSlots[laneIdx] = p2KeepCont.transform;
 
@@ -282,7 +282,7 @@ namespace MelraVex.UI
 
             // P1 Keep slot
             GameObject p1KeepCont = CardRenderer.CreatePanel(lane.transform, "P1KeepSlot", new Vector2(0, 55f));
-            p1KeepCont.GetComponent<Image>().color = new Color(0, 0, 0, 0);
+            p1KeepCont.GetComponent<Image>().color = Color.clear;
             CardRenderer.AddLayoutElement(p1KeepCont, -1, 55);
             p1KeepSlots[laneIdx] = p1KeepCont.transform;
         }
@@ -315,7 +315,7 @@ namespace MelraVex.UI
             topSpacer.AddComponent<LayoutElement>().flexibleHeight = 1;
 
             // Log button (positioned between P2 GY and P1 GY)
-            CreateCompactButton(side.transform, "Log", new Color(0.25f, 0.2f, 0.14f), () =>
+            CreateCompactButton(side.transform, "Log", ColorUtil.BgBorder, () =>
             {
                 if (gm.log.Count > 0) modal.ShowLog(gm.log);
             });
@@ -416,7 +416,7 @@ namespace MelraVex.UI
             var vpRect = viewport.GetComponent<RectTransform>();
             vpRect.anchorMin = Vector2.zero; vpRect.anchorMax = Vector2.one;
             vpRect.offsetMin = new Vector2(6, 4); vpRect.offsetMax = new Vector2(-6, -4);
-            viewport.GetComponent<Image>().color = new Color(0, 0, 0, 0);
+            viewport.GetComponent<Image>().color = Color.clear;
             // The clear viewport still takes raycasts so drags over gaps between cards scroll the
             // hand.
             viewport.GetComponent<Image>().raycastTarget = true;
@@ -1459,7 +1459,7 @@ namespace MelraVex.UI
             var vpRect = viewport.GetComponent<RectTransform>();
             vpRect.anchorMin = Vector2.zero; vpRect.anchorMax = Vector2.one;
             vpRect.offsetMin = Vector2.zero; vpRect.offsetMax = Vector2.zero;
-            viewport.GetComponent<Image>().color = new Color(0, 0, 0, 0);
+            viewport.GetComponent<Image>().color = Color.clear;
             viewport.GetComponent<Image>().raycastTarget = true;
             viewport.AddComponent<RectMask2D>();
 

@@ -108,7 +108,7 @@ namespace MelraVex.UI
             // Button row
             GameObject buttonRow = CardRenderer.CreatePanel(center.transform, "Buttons", new Vector2(0, 44));
             // Fully transparent, so only the two buttons show in this row.
-            buttonRow.GetComponent<Image>().color = new Color(0f, 0f, 0f, 0f);
+            buttonRow.GetComponent<Image>().color = Color.clear;
             CardRenderer.AddLayoutElement(buttonRow, -1, 44);
             HorizontalLayoutGroup btnLayout = buttonRow.AddComponent<HorizontalLayoutGroup>();
             btnLayout.childForceExpandWidth = true;

@@ -82,7 +82,7 @@ namespace MelraVex.UI
             // Card preview slot on the left
             GameObject cardPreviewSlotObj = CardRenderer.CreatePanel(bodyRow.transform, "CardPreview", new Vector2(145, 0));
             Image cpImage = cardPreviewSlotObj.GetComponent<Image>();
-            cpImage.color = new Color(0, 0, 0, 0);
+            cpImage.color = Color.clear;
             // A fixed preferred width of 145 keeps the preview column steady while the scroll area
             // on its right takes the remaining width.
             CardRenderer.AddLayoutElement(cardPreviewSlotObj, 145, -1);
@@ -106,7 +106,7 @@ namespace MelraVex.UI
             vpRect.offsetMin = Vector2.zero;
             vpRect.offsetMax = Vector2.zero;
             Image vpImage = viewport.GetComponent<Image>();
-            vpImage.color = new Color(0, 0, 0, 0);
+            vpImage.color = Color.clear;
             // The transparent viewport still takes raycasts, so clicks in the gaps between rows
             // land on it rather than closing the dialog through the overlay.
             vpImage.raycastTarget = true;

@@ -18,7 +18,7 @@ namespace MelraVex.Animation.Effects
 
             string phaseName = GetPhaseName(evt.toPhase);
 
-            var banner = overlay.CreateEffectPanel("PhaseBanner", new Vector2(400, 60), new Color(0.08f, 0.06f, 0.04f, 0.9f));
+            var banner = overlay.CreateEffectPanel("PhaseBanner", new Vector2(400, 60), ColorUtil.OverlayBg);
             var bannerRT = banner.GetComponent<RectTransform>();
             bannerRT.anchorMin = new Vector2(0.5f, 0.5f);
             bannerRT.anchorMax = new Vector2(0.5f, 0.5f);
