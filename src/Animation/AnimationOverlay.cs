@@ -41,13 +41,13 @@ namespace MelraVex.Animation
 
             // The raycaster lets overlay elements block clicks; effect panels turn raycastTarget
             // off so they do not.
-            var raycaster = canvasGo.AddComponent<GraphicRaycaster>();
+            canvasGo.AddComponent<GraphicRaycaster>();
 
             canvasRT = canvasGo.GetComponent<RectTransform>();
         }
 
         /// <summary>
-        /// Create a hand card from HandFactory and parent to overlay.
+        /// Create a hand card from CardRenderer and parent to overlay.
         /// </summary>
         public GameObject CreateTempHandCard(CardData card, Vector3 worldPos)
         {
@@ -65,7 +65,7 @@ namespace MelraVex.Animation
         }
 
         /// <summary>
-        /// Create a board card from BoardFactory and parent to overlay.
+        /// Create a board card from CardRenderer and parent to overlay.
         /// </summary>
         public GameObject CreateTempBoardArmy(CardInstance army, Vector3 worldPos)
         {

@@ -96,11 +96,11 @@ namespace MelraVex.Animation
         public Vector3 GetArmyPos(int playerNum, int lane, int index)
         {
             // Any playerNum other than 1 reads player 2's data.
-            var arrays = playerNum == 1 ? lastSnapshot.p1ArmyPositions : lastSnapshot.p2ArmyPositions;
+            var armyPositions = playerNum == 1 ? lastSnapshot.p1ArmyPositions : lastSnapshot.p2ArmyPositions;
             // Lanes with no recorded units, or an index out of range, fall back to that lane's
             // keep.
-            if (lane >= 0 && lane < 3 && arrays[lane] != null && index >= 0 && index < arrays[lane].Length)
-                return arrays[lane][index];
+            if (lane >= 0 && lane < 3 && armyPositions[lane] != null && index >= 0 && index < armyPositions[lane].Length)
+                return armyPositions[lane][index];
             return GetKeepPos(playerNum, lane);
         }
 
@@ -116,14 +116,14 @@ namespace MelraVex.Animation
 
         public Vector3 GetLaneCenter(int playerNum, int lane)
         {
-            var arrays = playerNum == 1 ? lastSnapshot.p1ArmyPositions : lastSnapshot.p2ArmyPositions;
-            if (lane >= 0 && lane < 3 && arrays[lane] != null && arrays[lane].Length > 0)
+            var armyPositions = playerNum == 1 ? lastSnapshot.p1ArmyPositions : lastSnapshot.p2ArmyPositions;
+            if (lane >= 0 && lane < 3 && armyPositions[lane] != null && armyPositions[lane].Length > 0)
             {
                 // Return the average unit position in this lane
                 Vector3 center = Vector3.zero;
-                foreach (var p in arrays[lane]) center += p;
+                foreach (var p in armyPositions[lane]) center += p;
                 // Unweighted average; for example units at x=0 and x=10 give a center at x=5.
-                return center / arrays[lane].Length;
+                return center / armyPositions[lane].Length;
             }
             return GetKeepPos(playerNum, lane);
         }

@@ -76,8 +76,8 @@ namespace MelraVex.Animation.Effects
             if (Mathf.Approximately(hoverT, target)) return;
             // The step never drops below 0.05 per frame, so at most about 20 frames pass even on
             // very short frames.
-            float speed = Mathf.Max(Time.deltaTime * AnimSpeed, 0.05f);
-            hoverT = Mathf.MoveTowards(hoverT, target, speed);
+            float step = Mathf.Max(Time.deltaTime * AnimSpeed, 0.05f);
+            hoverT = Mathf.MoveTowards(hoverT, target, step);
 
             // Once the value falls to about zero the scale is snapped to exactly one and the glow
             // turned off.

@@ -32,14 +32,13 @@ namespace MelraVex.Animation.Effects
             // past its last unit, below it for player 1 and above for player 2.
             if (lane >= 0 && lane < 3 && armyPositions[lane] != null && armyPositions[lane].Length > 0)
             {
-                Vector3 lastArmor = armyPositions[lane][armyPositions[lane].Length - 1];
+                Vector3 lastArmyPos = armyPositions[lane][armyPositions[lane].Length - 1];
                 Vector3 offset = pn == 1 ? Vector3.down * 50 : Vector3.up * 50;
-                targetPos = lastArmor + offset;
+                targetPos = lastArmyPos + offset;
             }
 
             var tempCard = overlay.CreateTempHandCard(card, fromPos);
             var rt = tempCard.GetComponent<RectTransform>();
-            var cg = tempCard.GetComponent<CanvasGroup>();
 
             // Lifts the card 30 units and enlarges it to 1.15 over 0.3 seconds before it flies.
             yield return KeepsTween.Run(KeepsTween.Parallel(

@@ -18,10 +18,9 @@ namespace MelraVex.Animation.Effects
 
         private IEnumerator RedistributeCoroutine(Transform handContent, List<Vector3> oldPositions, Vector3 deckPos)
         {
-            var layout = handContent.GetComponent<RectTransform>();
             // The layout is rebuilt and one frame waited so that each child's position is its
             // final laid-out place before it is moved back to where it started.
-            UnityEngine.UI.LayoutRebuilder.ForceRebuildLayoutImmediate(layout);
+            UnityEngine.UI.LayoutRebuilder.ForceRebuildLayoutImmediate(handContent.GetComponent<RectTransform>());
             yield return null;
 
             int childCount = handContent.childCount;
@@ -36,8 +35,7 @@ namespace MelraVex.Animation.Effects
                 Vector3 finalPos = rt.position;
                 if (i < oldPositions.Count)
                 {
-                    Vector3 startPos = oldPositions[i];
-                    rt.position = startPos;
+                    rt.position = oldPositions[i];
                     runs.Add(KeepsTween.Run(KeepsTween.MoveWorldTo(rt, finalPos, 0.3f, KeepsTween.EaseOutCubic)));
                 }
                 else

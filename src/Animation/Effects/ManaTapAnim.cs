@@ -17,7 +17,6 @@ namespace MelraVex.Animation.Effects
             var particles = UIParticleManager.Instance;
             if (overlay == null || tracker == null) yield break;
 
-            int player = evt.playerNum;
             CardColor color = evt.manaColor;
 
             Vector3 resourcePos = tracker.LastSnapshot.resourceContainerPos;
