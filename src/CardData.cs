@@ -18,7 +18,7 @@ namespace MelraVex
         public CardColor primaryColor;
         public CardColor? secondaryColor;
 
-        // Mana cost by color, e.g. {CardColor.Red: 2, CardColor.White: 1}
+        // Mana cost by color, e.g. {CardColor.Waffen: 2, CardColor.Glaube: 1}
         public Dictionary<CardColor, int> manaCost;
         public int attack;
         public int defense;
@@ -44,8 +44,8 @@ namespace MelraVex
         {
             get
             {
-                // Sums the colorless part and every colored entry, e.g. 2 colorless plus Red 2 and
-                // White 1 gives 5.
+                // Sums the colorless part and every colored entry, e.g. 2 colorless plus Waffen 2
+                // and Glaube 1 gives 5.
                 int total = colorlessCost;
                 foreach (var v in manaCost.Values) total += v;
                 return total;
@@ -60,7 +60,7 @@ namespace MelraVex
             get
             {
                 var parts = new List<string>();
-                // Example: 2 colorless, Red 2 and White 1 give "2F 2R 1W", with each color letter
+                // Example: 2 colorless, Waffen 2 and Glaube 1 give "2F 2W 1G", with each color letter
                 // taken from the first character of its ColorNames entry. Zero entries are
                 // skipped, so a free card gives an empty string.
                 if (colorlessCost > 0) parts.Add($"{colorlessCost}F");

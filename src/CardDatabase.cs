@@ -704,7 +704,6 @@ namespace MelraVex
             // Calling this also resets _nextId to 1, so the ids here match the cached ones.
             var all = GetAllCards();
             var deck = new List<CardData>();
-            int idx = 0;
             // The deck size is fixed at 30 whatever the catalogue size is.
             for (int i = 0; i < 30; i++)
             {
@@ -712,8 +711,7 @@ namespace MelraVex
                 // example, with 20 cards, deck positions 20 to 29 repeat cards 0 to 9. With 30 or
                 // more cards the deck is simply the first 30 in declaration order. Cloning means
                 // changes to deck cards do not touch the catalogue objects.
-                deck.Add(all[idx % all.Count].Clone());
-                idx++;
+                deck.Add(all[i % all.Count].Clone());
             }
             return deck;
         }
@@ -726,15 +724,13 @@ namespace MelraVex
             // The keep list is rebuilt and renumbered from 200 on each call.
             var all = GetAllKeeps();
             var keeps = new List<CardData>();
-            int idx = 0;
-            // Takes at most three keeps. The idx check stops the loop early if the catalogue has
+            // Takes at most three keeps. The count check stops the loop early if the catalogue has
             // fewer than three, instead of indexing past the end.
-            for (var i = 0; i < 3 && idx < all.Count; i++)
+            for (var i = 0; i < 3 && i < all.Count; i++)
             {
                 // Each keep is cloned, so in-game damage to a keep does not reach the catalogue
                 // instance.
-                keeps.Add(all[idx].Clone());
-                idx++;
+                keeps.Add(all[i].Clone());
             }
             // Fill remaining if any
             while (keeps.Count < 3)

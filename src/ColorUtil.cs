@@ -87,7 +87,7 @@ namespace MelraVex
         public static readonly (Color bg, Color stroke) GenericPipColors = (new Color(0.83f, 0.81f, 0.77f), new Color(0.66f, 0.64f, 0.6f));
 
         /// <summary>
-        /// bg is the darker tone and fg the brighter one in every colour except none.
+        /// bg is the darker tone and fg the brighter one in every colour.
         /// </summary>
         public static readonly Dictionary<CardColor, (Color bg, Color fg)> FrameColors = new Dictionary<CardColor, (Color, Color)>
         {

@@ -7,19 +7,17 @@ namespace MelraVex
     {
         public static int GetAttackModifier(int lane, PlayerState owner, PlayerState opponent)
         {
-            int mod = 0;
             // Command Center: +1/+1 on each combat (counters added in ResolveCombat)
             // No passive attack modifier needed here
 
-            return mod;
+            return 0;
         }
 
         public static int GetDefenseModifier(int lane, PlayerState owner, PlayerState opponent)
         {
-            int mod = 0;
             // No current persistent defense modifiers
             // Command Center handled via combat counters
-            return mod;
+            return 0;
         }
 
         /// <summary>

@@ -26,14 +26,14 @@ namespace MelraVex
         // Mana pool for paying costs
         public Dictionary<CardColor, int> manaPool = new Dictionary<CardColor, int>();
 
-        public PlayerState(string name, int num)
+        public PlayerState(string name, int playerNum)
         {
             this.name = name;
-            this.playerNum = num;
+            this.playerNum = playerNum;
             this.hasPlayedResource = false;
             this.destroyedKeeps = 0;
             // Player 2 starts holding the resource token; player 1 does not.
-            this.resourceToken = (num == 2);
+            this.resourceToken = (playerNum == 2);
 
             // 3 lanes per player
             for (int i = 0; i < 3; i++)
@@ -129,8 +129,8 @@ namespace MelraVex
                 {
                     // Can use gold as wild (2 gold = 1 color)
                     int available = tempPool.ContainsKey(color) ? tempPool[color] : 0;
-                    // The shortfall costs two gold per missing mana. For example, needing 3 red
-                    // with 1 red in the pool takes (3-1)*2 = 4 gold, and the red is used up.
+                    // The shortfall costs two gold per missing mana. For example, needing 3 Waffen
+                    // with 1 Waffen in the pool takes (3-1)*2 = 4 gold, and the Waffen is used up.
                     int needed = (required - available) * 2;
                     if (color != CardColor.Gold && tempPool.ContainsKey(CardColor.Gold) && tempPool[CardColor.Gold] >= needed)
                     {
@@ -270,24 +270,23 @@ namespace MelraVex
                 }
             }
             // Now check if cost can be paid from tempPool
-            var simPool = new Dictionary<CardColor, int>(tempPool);
             foreach (var kvp in cost)
             {
                 if (kvp.Value <= 0) continue;
                 var color = kvp.Key;
                 int required = kvp.Value;
-                if (simPool.ContainsKey(color) && simPool[color] >= required)
+                if (tempPool.ContainsKey(color) && tempPool[color] >= required)
                 {
-                    simPool[color] -= required;
+                    tempPool[color] -= required;
                 }
                 else
                 {
-                    int available = simPool.ContainsKey(color) ? simPool[color] : 0;
+                    int available = tempPool.ContainsKey(color) ? tempPool[color] : 0;
                     int needed = (required - available) * 2;
-                    if (color != CardColor.Gold && simPool.ContainsKey(CardColor.Gold) && simPool[CardColor.Gold] >= needed)
+                    if (color != CardColor.Gold && tempPool.ContainsKey(CardColor.Gold) && tempPool[CardColor.Gold] >= needed)
                     {
-                        simPool[color] = 0;
-                        simPool[CardColor.Gold] -= needed;
+                        tempPool[color] = 0;
+                        tempPool[CardColor.Gold] -= needed;
                     }
                     else
                     {
@@ -298,7 +297,7 @@ namespace MelraVex
             if (colorless > 0)
             {
                 int totalRemaining = 0;
-                foreach (var val in simPool.Values)
+                foreach (var val in tempPool.Values)
                     totalRemaining += val;
                 if (totalRemaining < colorless)
                     return false;
