@@ -126,14 +126,14 @@ namespace MelraVex.Network
 
                     case "user_joined":
                         var joinedUser = msg["user"];
-                        var jId = joinedUser?["id"]?.ToObject<int>() ?? 0;
+                        var joinedId = joinedUser?["id"]?.ToObject<int>() ?? 0;
                         // Skips the local user and any id already listed, so a repeated join adds
                         // no duplicate.
-                        if (jId != NetworkConfig.UserId && OnlineUsers.TrueForAll(u => u.id != jId))
+                        if (joinedId != NetworkConfig.UserId && OnlineUsers.TrueForAll(u => u.id != joinedId))
                         {
                             OnlineUsers.Add(new OnlineUser
                             {
-                                id = jId,
+                                id = joinedId,
                                 displayName = joinedUser?["display_name"]?.ToString(),
                                 username = joinedUser?["username"]?.ToString()
                             });

@@ -257,7 +257,7 @@ namespace MelraVex.Network
         /// <summary>
         /// Convert attacker infos from server response.
         /// </summary>
-        public static List<AttackerInfo> ConvertAttackers(List<ServerAttackerInfo> attackers, PlayerState attacker)
+        public static List<AttackerInfo> ConvertAttackers(List<ServerAttackerInfo> attackers, PlayerState attackingPlayer)
         {
             var result = new List<AttackerInfo>();
             if (attackers == null) return result;
@@ -272,9 +272,9 @@ namespace MelraVex.Network
                     targetArmyIndex = sa.target_index ?? 0
                 };
                 // Resolve local references
-                if (attacker != null && sa.lane >= 0 && sa.lane < attacker.lanes.Count &&
-                    sa.army_index >= 0 && sa.army_index < attacker.lanes[sa.lane].Count)
-                    ai.army = attacker.lanes[sa.lane][sa.army_index];
+                if (attackingPlayer != null && sa.lane >= 0 && sa.lane < attackingPlayer.lanes.Count &&
+                    sa.army_index >= 0 && sa.army_index < attackingPlayer.lanes[sa.lane].Count)
+                    ai.army = attackingPlayer.lanes[sa.lane][sa.army_index];
                 result.Add(ai);
             }
             return result;

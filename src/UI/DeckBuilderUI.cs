@@ -291,9 +291,8 @@ namespace MelraVex.UI
 
                 CardRenderer.AddLayoutElement(CardRenderer.CreateText(row.transform, "Name", d.name, 14,
                     ColorUtil.TextLight, TextAnchor.MiddleLeft, FontStyle.Bold), -1, -1).flexibleWidth = 1;
-                DeckData captured = d;
-                CreateButton(row.transform, $"Load_{d.name}", "Load", ColorUtil.AccentGreen, 70, () => OnLoad(captured));
-                CreateButton(row.transform, $"Delete_{d.name}", "Delete", new Color(0.6f, 0.15f, 0.15f), 70, () => OnDelete(captured.name));
+                CreateButton(row.transform, $"Load_{d.name}", "Load", ColorUtil.AccentGreen, 70, () => OnLoad(d));
+                CreateButton(row.transform, $"Delete_{d.name}", "Delete", new Color(0.6f, 0.15f, 0.15f), 70, () => OnDelete(d.name));
             }
         }
 

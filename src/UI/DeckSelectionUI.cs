@@ -199,14 +199,12 @@ namespace MelraVex.UI
             lblLe.flexibleWidth = 1;
 
             // Clickable button
-            int pNum = playerNum;
-            int dIdx = deckIndex;
             Button btn = option.AddComponent<Button>();
             btn.onClick.AddListener(() =>
             {
-                // Any pNum other than 1 updates Player 2.
-                if (pNum == 1) p1Selection = dIdx;
-                else p2Selection = dIdx;
+                // Any playerNum other than 1 updates Player 2.
+                if (playerNum == 1) p1Selection = deckIndex;
+                else p2Selection = deckIndex;
                 // Both players' rows are redrawn after every click, not only the clicked player's.
                 UpdateHighlights();
             });

@@ -63,7 +63,7 @@ namespace MelraVex.UI
 
             // Title
             GameObject titleObj = CardRenderer.CreateText(content.transform, "Title", "Choose Action", 16, ColorUtil.TextLight, TextAnchor.MiddleLeft, FontStyle.Bold);
-            LayoutElement titleLayout = CardRenderer.AddLayoutElement(titleObj, -1, 24);
+            CardRenderer.AddLayoutElement(titleObj, -1, 24);
             titleText = titleObj.GetComponent<Text>();
 
             // Body: card preview (left) + actions (right)
