@@ -188,9 +188,10 @@ namespace MelraVex.Tests
         public void PlayerOnTurn_PlaysResourceAndArmy_AdvancesPhases_BothSeeIt()
         {
             StartGame();
-            // Whole rounds are passed until player 1 holds a free army (nearly always at once).
+            // Whole rounds are passed until player 1 holds a free army that lives (nearly always at
+            // once); a 0/0 one dies as it enters.
             CardData army;
-            while ((army = Gm.player1.hand.Find(c => c.cardType == CardType.Army && c.TotalManaCost == 0)) == null)
+            while ((army = Gm.player1.hand.Find(c => c.cardType == CardType.Army && c.defense > 0 && c.TotalManaCost == 0)) == null)
             {
                 Do("click Weiter >>");
                 Do("click Weiter >>");
@@ -219,7 +220,8 @@ namespace MelraVex.Tests
         public void WaitingPlayer_IsOfferedNoAttackWithTheOpponentsArmy()
         {
             StartGame();
-            // Rounds are passed until bob holds a free army (nearly always at once); he plays it.
+            // Rounds are passed until bob holds a free army that lives (nearly always at once); he
+            // plays it. A 0/0 one, such as Existential Mess with no undead to destroy, dies at once.
             int index;
             do
             {
@@ -227,7 +229,7 @@ namespace MelraVex.Tests
                 Do("click Weiter >>");
                 Until(() => Gm.currentPlayer == 2);
                 index = BobState()["players"]["2"]["hand"].ToList().FindIndex(c => (string)c["card_type"] == "army"
-                    && c["mana_cost"].Children<JProperty>().All(p => (int)p.Value == 0));
+                    && (int)c["defense"] > 0 && c["mana_cost"].Children<JProperty>().All(p => (int)p.Value == 0));
                 bob.Send(new { type = "game_action", action = "advance_phase" });
                 if (index >= 0) bob.Send(new { type = "game_action", action = "play_army", hand_index = index, lane = 0 });
                 bob.Send(new { type = "game_action", action = "advance_phase" });
